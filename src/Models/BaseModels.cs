@@ -199,6 +199,36 @@ namespace taxpayer_terminal.Models
     public decimal TotalInvoice { get; set; }
     public decimal ProductDiscount { get; set; }
     public decimal AmountAfterDiscount { get; set; }
+    public string BRANCH_ADDRESS { get; set; }
+    public string BRANCH_Name { get; set; }
+    public string Branch_Name { get; set; }
+    public string Commodity { get; set; }
+    public string CompanyName { get; set; }
+    public string CompanyTin { get; set; }
+    public string D_Name { get; set; }
+    public string DestinationName { get; set; }
+    public string DriverMobile { get; set; }
+    public string DriverName { get; set; }
+    public string DriverPassport { get; set; }
+    public string MotionNo { get; set; }
+    public string Nationality { get; set; }
+    public string POS_SERIAL_NO { get; set; }
+    public string ReceiverTinPrint { get; set; }
+    public string ResponsibleName { get; set; }
+    public string RoadName { get; set; }
+    public string S_Name { get; set; }
+    public string TaxCredentialsDate { get; set; }
+    public string Taxpayer_Name { get; set; }
+    public string TaxpayerMobile { get; set; }
+    public string TrailorTruckNo { get; set; }
+    public string TruckNo { get; set; }
+    public decimal PricePerKG { get; set; }
+    public decimal Weight { get; set; }
+    public decimal StaticTariff { get; set; }
+    public decimal ToursFees { get; set; }
+    public decimal VisitNationalFees { get; set; }
+    public decimal TotalAmountAfterDiscount { get; set; }
+    public decimal? LDU { get; set; }
 }
 
     public class LoginResponse
@@ -235,6 +265,16 @@ namespace taxpayer_terminal.Models
 
         public string? ToSailpointName { get; set; }
         public DateTime CreateDate { get; set; }
+        public int FromSailpointId { get; set; }
+        public string? FromSailpointName { get; set; }
+        public string? Status { get; set; }
+        public int PrintCopy { get; set; }
+        public string StatusAr => Status switch
+        {
+            "ISSUED" => "ساري",
+            "CANCELLED" => "ملغي",
+            _ => "غير معروف"
+        };
 
         public List<MovementOrderLine> Lines { get; set; } = new List<MovementOrderLine>();
 
@@ -312,7 +352,29 @@ namespace taxpayer_terminal.Models
         public decimal TotalOrderQty { get; set; }
 
         // قائمة أصناف الحاوية
-        public List<PrintLineItem> Items { get; set; } = new List<PrintLineItem>();
+        public string? ToSalepointAddress { get; set; }
+        public string? FromSalepointName { get; set; }
+        public string? FromStateName { get; set; }
+        public string? FromCityName { get; set; }
+        public string? FromSalepointAddress { get; set; }
+        public string? ORDER_NO { get; set; }
+        public string? COMPANYNAME { get; set; }
+        public string? COMPANYTIN { get; set; }
+        public string? DRIVERNAME { get; set; }
+        public string? RECEIVERNAME { get; set; }
+        public string? RECEIVERTIN { get; set; }
+        public string? TRUCKNO { get; set; }
+        public string? TRAILOR_TRUCKNO { get; set; }
+        public string? DRIVER_MOBILE { get; set; }
+        public string? DRIVERMOBILE { get; set; }
+        public string? STATION_NAME { get; set; }
+        public string? ASSIGN_USER_NAME { get; set; }
+        public string? CARRIER_ROAD { get; set; }
+        public string? STATUSNAME { get; set; }
+        public DateTime ORDER_DATE { get; set; }
+        public decimal? TOTAL_WEIGHT { get; set; }
+        public decimal? PRICE { get; set; }
+        public List<MovementOrderLine> Items { get; set; } = new List<MovementOrderLine>();
     }
     public class RequestHistory
     {
@@ -353,6 +415,8 @@ namespace taxpayer_terminal.Models
         public int SELLER_ID { get; set; }
         public string? FORCE_PWD_CHANGE { get; set; }
         public string? PASSWORD { get; set; }
+        public int? SP_ID { get; set; }
+        public string? SAILPOINT_NAME { get; set; }
     }
     public class TelBuyer
     {
@@ -558,7 +622,7 @@ public class TelProduct
         public string? LOCAL_NAME { get; set; }
         public string? SPECIFICATION { get; set; }
         public string? UNIT_ID { get; set; }
-        public decimal PRICE { get; set; }
+        public decimal? PRICE { get; set; }
         public string? DESCRIPTION { get; set; }
         public int SELLER_ID { get; set; }
         public int CAT_TYPE { get; set; }
@@ -588,6 +652,7 @@ public class TelService : INotifyPropertyChanged
         public int UNIT_ID { get; set; }
         public string? UNIT_NAME { get; set; }
         public decimal PRICE { get; set; }
+        public List<ProductPriceInput> Prices { get; set; } = new List<ProductPriceInput>();
         public string? DESCRIPTION { get; set; }
         public string? STATUS { get; set; }
         public bool IsRecentlyUpdated

@@ -15,7 +15,7 @@ namespace taxpayer_terminal.Services
 
         public List<CategoryItem> Categories { get; private set; } = new();
         public List<SailpointItem> Sailpoints { get; private set; } = new();
-        public List<ProductItem> Products { get; private set; } = new();
+        public List<Tel_product_Detail> Products { get; private set; } = new();
         public List<UnitItem> AllUnits { get; private set; } = new();
 
         private readonly DatabaseService _db = new();
@@ -62,7 +62,7 @@ namespace taxpayer_terminal.Services
         }
 
 
-        public List<ProductItem> GetProductsByCategory(int categoryId)
+        public List<Tel_product_Detail> GetProductsByCategory(int categoryId)
         {
             return Products.Where(p => p.CategoryId == categoryId).ToList();
         }

@@ -230,11 +230,11 @@ namespace taxpayer_terminal.Services
         /// Null or empty input returns an empty list without opening a connection. Ids of 0 or less
         /// are dropped and duplicates are removed.
         /// </summary>
-        public List<MovementOrderExportLine> GetMovementOrderExportLines(
+        public List<MovementOrderLine> GetMovementOrderExportLines(
     int sellerId,
     List<int> orderIds)
         {
-            var result = new List<MovementOrderExportLine>();
+            var result = new List<MovementOrderLine>();
 
             if (orderIds == null || orderIds.Count == 0)
                 return result;
@@ -317,9 +317,9 @@ namespace taxpayer_terminal.Services
                             {
                                 // Product and unit names missing from the outer joins become "",
                                 // and a NULL quantity becomes 0.
-                                result.Add(new MovementOrderExportLine
+                                result.Add(new MovementOrderLine
                                 {
-                                    OrderId = Convert.ToInt32(rdr["ORDER_ID"]),
+                                    HeaderId = Convert.ToInt32(rdr["ORDER_ID"]),
                                     ProductName = rdr["PRODUCT_NAME"] == DBNull.Value ? "" : rdr["PRODUCT_NAME"].ToString(),
                                     Quantity = rdr["QUANTITY"] == DBNull.Value ? 0m : Convert.ToDecimal(rdr["QUANTITY"]),
                                     UnitName = rdr["UNIT_NAME"] == DBNull.Value ? "" : rdr["UNIT_NAME"].ToString()

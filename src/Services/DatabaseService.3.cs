@@ -113,7 +113,7 @@ ORDER BY P.ID DESC, CASE WHEN C.IS_LOCAL = 'Y' THEN 0 ELSE 1 END, C.CURRENCY_COD
                 // CURRENCY_ID is then null and Prices stays empty.
                 if (reader["CURRENCY_ID"] != DBNull.Value)
                 {
-                    var price = new TelProductCurrencyPrice
+                    var price = new ProductPriceInput
                     {
                         CurrencyId = Convert.ToInt64(reader["CURRENCY_ID"]),
                         CurrencyCode = reader["CURRENCY_CODE"].ToString()!,

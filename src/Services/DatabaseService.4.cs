@@ -14,7 +14,6 @@ namespace taxpayer_terminal.Services
 {
     public partial class DatabaseService
     {
-        private readonly string ConnectionString = "User Id=<user-id>;Password=<password>;Data Source=dbserver.example/<service-name>";
 
         public List<TelInvoice> GetInvoices(string sellerId, int pageNumber, int pageSize, string searchText = "")
         {

@@ -549,9 +549,9 @@ namespace taxpayer_terminal.Services
             return categories;
         }
 
-        public List<ProductItem> GetProductsByCategory(int categoryId, int sellerId)
+        public List<Tel_product_Detail> GetProductsByCategory(int categoryId, int sellerId)
         {
-            var products = new List<ProductItem>();
+            var products = new List<Tel_product_Detail>();
             using OracleConnection conn = new OracleConnection(ConnectionString);
 
             string query = @"SELECT 
@@ -578,7 +578,7 @@ namespace taxpayer_terminal.Services
                 using OracleDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    products.Add(new ProductItem
+                    products.Add(new Tel_product_Detail
                     {
                         Id = reader.GetInt32(0),
                         ProductName = reader.IsDBNull(1) ? "" : reader.GetString(1),

@@ -435,13 +435,13 @@ namespace taxpayer_terminal.Services
             {
                 // An administrator with a blank sellerId gets no seller filter, which means
                 // invoices from every seller.
-                return GetAllMatchingInvoices("SALER_ID", sellerId);
+                return GetAllMatchingInvoices(col1: "SALER_ID", val1: sellerId);
             }
 
             if (role == "invoice_issuer" && !string.IsNullOrEmpty(userId))
             {
                 // An issuer is filtered by user and, when sellerId is given, by seller too.
-                return GetAllMatchingInvoices("SALER_ID", sellerId, "USER_ID", userId);
+                return GetAllMatchingInvoices(col1: "SALER_ID", val1: sellerId, col2: "USER_ID", val2: userId);
             }
 
             return new List<TelInvoice>();

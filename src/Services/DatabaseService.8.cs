@@ -221,9 +221,9 @@ namespace taxpayer_terminal.Services
             return list;
         }
         // 3. دالة جلب تفاصيل الفاتورة للـ PDF
-        public List<InvoiceItem> GetInvoiceDetails(int invoiceId)
+        public List<InvoiceDetail> GetInvoiceDetails(int invoiceId)
         {
-            var list = new List<InvoiceItem>();
+            var list = new List<InvoiceDetail>();
             using var con = new OracleConnection(ConnectionString);
             string sql = "select id,service_id,cat_type,product_id,amount ,tax_amount,price,quentity from tel_invoice_detail where  invoice_id=:iv";
             using var cmd = new OracleCommand(sql, con);
@@ -231,7 +231,7 @@ namespace taxpayer_terminal.Services
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                list.Add(new InvoiceItem
+                list.Add(new InvoiceDetail
                 {
                     Quantity = int.Parse(r["QUENTITY"].ToString())
                 });

@@ -16,9 +16,9 @@ namespace taxpayer_terminal.Services
         /// Returns only the seller's active products, sorted by name. A null name or code becomes
         /// an empty string. CATEGORY_ID and SELLER_ID must be non-null.
         /// </summary>
-        public async Task<List<ProductItem>> GetAllProductsAsync(int sellerId)
+        public async Task<List<Tel_product_Detail>> GetAllProductsAsync(int sellerId)
         {
-            List<ProductItem> products = new List<ProductItem>();
+            List<Tel_product_Detail> products = new List<Tel_product_Detail>();
             string query = @"SELECT ID, PRODUCT_NAME, CATEGORY_ID, SELLER_ID, PRODUCT_CODE 
                 FROM TEL_PRODUCT 
                 WHERE SELLER_ID = :sellerId and STATUS = 'Y'
@@ -34,7 +34,7 @@ namespace taxpayer_terminal.Services
 
             while (await reader.ReadAsync())
             {
-                products.Add(new ProductItem
+                products.Add(new Tel_product_Detail
                 {
                     Id = reader.GetInt32(0),
                     ProductName = reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
@@ -638,7 +638,7 @@ namespace taxpayer_terminal.Services
                                     FullName = reader["FULL_NAME"].ToString(),
 
                                     // بيانات الوجهة (إلى)
-                                    ToSalepointName = reader["TO_SALEPOINT_NAME"].ToString(),
+                                    ToSailpointName = reader["TO_SALEPOINT_NAME"].ToString(),
                                     StateName = reader["STATE_NAME"].ToString(),
                                     CityName = reader["CITY_NAME"].ToString(),
                                     ToSalepointAddress = reader["TO_SALEPOINT_ADDRESS"].ToString(),
@@ -652,7 +652,7 @@ namespace taxpayer_terminal.Services
                             }
 
                             // إضافة صف الصنف
-                            model.Items.Add(new PrintLineItem
+                            model.Items.Add(new MovementOrderLine
                             {
                                 ProductId = Convert.ToInt32(reader["PRODUCT_ID"]),
                                 ProductName = reader["PRODUCT_NAME"].ToString(),

@@ -648,6 +648,46 @@ namespace taxpayer_terminal.Services
             }
         }
 
+        public void GetProduct_item(object  p_id, object s_id)
+        {
+
+            // The tax rate is loaded first, so rat, mul1 and div1 refer to the same service as the
+            // product read below.
+            GetTaxRate(s_id);
+              // The product must belong to the category passed as s_id and have the given id. With
+              // no match, p_price, p_unit and prod_name keep their previous values.
+              string sql = "SELECT p.price,u.UNIT_NAME,PRODUCT_NAME FROM tel_PRODUCT p,TEL_MEASURING_UNIT u WHERE p.CATEGORY_ID = :prid and p.id =:prid1 and p.unit=u.id";
+
+            try
+            {
+                using (OracleConnection conn = new OracleConnection(ConnectionString))
+                using (OracleCommand cmd = new OracleCommand(sql, conn))
+                {
+                    cmd.Parameters.Add("prid", OracleDbType.Int32).Value = s_id;
+                    cmd.Parameters.Add("prid1", OracleDbType.Int32).Value = p_id;
+                    conn.Open();
+                    using (OracleDataReader dt = cmd.ExecuteReader())
+                    {
+
+                    
+                        while (dt.Read())
+                        {
+                           
+                            p_price = (dt.IsDBNull(0) ? decimal.Zero : Convert.ToDecimal(dt.GetValue(0)));
+                            string unit = dt.IsDBNull(1) ? "" : dt.GetValue(1).ToString();
+                            p_unit = unit;
+                            prod_name = dt.IsDBNull(2) ? "" : dt.GetValue(2).ToString() ;
+
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorToast.Show("خطا في الاتصال بالسيرفر");
+            }
+        }
+
         /// <summary>
         /// Inserts all lines of invoice iv through InsertItemDetails_v3 in one transaction. Either
         /// every line is stored, or the first failure rolls all of them back and the exception is

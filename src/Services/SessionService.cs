@@ -53,6 +53,8 @@ namespace taxpayer_terminal.Services
         /// </summary>
         public static bool IsLoggedIn => CurrentUser != null;
         public static string seller_tin { get; set; }
+        public static List<Tel_product_Detail> seller_products { get; set; } = new List<Tel_product_Detail>();
+        public static List<Tel_Service_Detail> seller_services { get; set; } = new List<Tel_Service_Detail>();
         /// <summary>
         /// Resets only CurrentUser, so IsLoggedIn turns false while every other static value
         /// (invoice, buyers, totals, rates) is kept.

@@ -14,8 +14,6 @@ using taxpayer_terminal.Helpers;
 using taxpayer_terminal.Helpers.taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;
-using taxpayer_terminal.Theme;
-using taxpayer_terminal.Utilities;
 
 namespace taxpayer_terminal.View
 {

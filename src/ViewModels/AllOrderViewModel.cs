@@ -181,7 +181,7 @@ namespace taxpayer_terminal.ViewModels
                     allData.Select(x => x.Id).ToList()));
                 // Groups item lines by order. An order with no lines gets an empty group and so no
                 // rows on the details sheet.
-                var linesByOrder = exportLines.ToLookup(x => x.OrderId);
+                var linesByOrder = exportLines.ToLookup(x => x.HeaderId);
 
                 using var workbook = new XLWorkbook();
                 var worksheet = workbook.Worksheets.Add("أذونات النقل");

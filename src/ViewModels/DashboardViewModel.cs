@@ -243,8 +243,8 @@ namespace taxpayer_terminal.ViewModels
                         DailyTotals.Add(item);
                         _dailyCurrencies.Add(new CurrencyData
                         {
-                            Symbol = item.currency,
-                            Amount = (decimal)item.total // التوتال الآن بمنزلتين عشريتين
+                            Symbol = item.Currency,
+                            Amount = (decimal)item.Total // التوتال الآن بمنزلتين عشريتين
                         });
                     }
 
@@ -256,7 +256,7 @@ namespace taxpayer_terminal.ViewModels
 
                 // The invoice count is the sum of the per-currency counts. An empty result shows a
                 // text message instead of 0.
-                TotalInvoicesCount = totals.Count > 0 ? totals.Sum(x => x.count).ToString() : "لا توجد فواتير";
+                TotalInvoicesCount = totals.Count > 0 ? totals.Sum(x => x.Count).ToString() : "لا توجد فواتير";
                 var distributionData = await distributionTask;
 
                 // إنشاء مجموعة السلسلة
@@ -591,7 +591,20 @@ namespace taxpayer_terminal.ViewModels
             // تهيئة الأوامر
             NextCurrencyCommand = new RelayCommand(NextDaily, null);
             PreviousCurrencyCommand = new RelayCommand(PreviousDaily, null);
+            NextMonthlyCommand = new RelayCommand(NextMonthly, null);
+            PreviousMonthlyCommand = new RelayCommand(PreviousMonthly, null);
             LoadCurrencies();
+        }
+
+        /// <summary>
+        /// Without login data only the greeting and commands are set, and nothing is loaded.
+        /// </summary>
+        public DashboardViewModel(LoginResponse loginData) : this()
+        {
+            CurrentView = this;
+            WelcomeMessage = $"مرحباً، {loginData?.full_name ?? "المستخدم"}";
+            if (loginData != null)
+                LoadAllDashboardData(loginData);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

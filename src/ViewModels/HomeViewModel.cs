@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
-using taxpayer_terminal.Models.POS.taxpayer_terminal.Models;
 using taxpayer_terminal.Services;
 using taxpayer_terminal.View;
 using taxpayer_terminal.Helpers.taxpayer_terminal.Helpers;

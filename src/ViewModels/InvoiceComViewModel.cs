@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using taxpayer_terminal.Data;
 using taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;

@@ -1213,7 +1213,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
         if (ConfirmDialog.Show($"هل أنت متأكد من {actionText} هذا الطلب؟"))
             try
             {
-                var adminId = Helpers.UserSession.UserId;
+                var adminId = UserSession.UserId;
 
                 var success = await Task.Run(() => _db.UpdateRequestStatus(
                     request.ID,

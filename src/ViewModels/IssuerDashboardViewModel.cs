@@ -200,7 +200,7 @@ namespace taxpayer_terminal.ViewModels
                         decimal totalAmount = Convert.ToDecimal(row.Total);
                         _dailyCurrencies.Add(new CurrencyData
                         {
-                            Symbol = row.Month,    
+                            Symbol = row.Currency,    
                             Amount = totalAmount    
                         });
                     }

@@ -106,6 +106,7 @@ namespace taxpayer_terminal.ViewModels
 
             MacAddress = GetMacAddress();
             LoginCommand = new RelayCommand(async (param) => await ExecuteLogin(param));
+            CopyMacCommand = new RelayCommand(async (param) => await ExecuteCopyMac(param));
             Version = GetLocalVersion();
         }
 

@@ -71,8 +71,5 @@ namespace taxpayer_terminal.ViewModels
                 IdleManager.SafeLogout();
             }
         }
-        public event PropertyChangedEventHandler PropertyChanged;
-        protected void OnPropertyChanged([CallerMemberName] string name = null)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

@@ -12,7 +12,6 @@ using taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;
 using taxpayer_terminal.View;
-using taxpayer_terminal.Views;
 
 namespace taxpayer_terminal.ViewModels
 {
@@ -108,9 +107,9 @@ namespace taxpayer_terminal.ViewModels
         public ObservableCollection<SailpointItem> Sailpoints { get; } = new();
         public ObservableCollection<SailpointItem> ToSailpoints { get; } = new();
         public List<CategoryItem> AllCategories => DataCacheService.Instance.Categories;
-        private ObservableCollection<ProductItem> _filteredProducts = new();
+        private ObservableCollection<Tel_product_Detail> _filteredProducts = new();
 
-        public ObservableCollection<ProductItem> FilteredProducts
+        public ObservableCollection<Tel_product_Detail> FilteredProducts
         {
             get => _filteredProducts;
             set
@@ -542,7 +541,7 @@ namespace taxpayer_terminal.ViewModels
                 var doc = InvoicePdfGenerator.PrintMoveOrder(orders);
 
                 bool printed =
-                    await PrintService.ShowPdfPreviewAndPrint(doc , printTitle :  " إذن النقل");
+                    await PrintService.ShowPdfPreviewAndPrint(doc , title :  " إذن النقل");
 
                 // The print count is stored only when the preview reports an actual print. The
                 // local PrintCopy is left as is, because the screen navigates away next.

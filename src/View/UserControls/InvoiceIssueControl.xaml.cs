@@ -16,9 +16,8 @@ using System.Windows.Media;
 
 using taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
-using taxpayer_terminal.Util;
 using taxpayer_terminal.ViewModels;
-using static taxpayer_terminal.Helpers.taxpayer_terminal.Helpers;
+using taxpayer_terminal.Helpers.taxpayer_terminal.Helpers;
 namespace taxpayer_terminal.View.UserControls
 {
     public partial class InvoiceIssueControl : UserControl

@@ -17,8 +17,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using taxpayer_terminal.Api;
-using taxpayer_terminal.Data.Repositories;
 using taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;
-using taxpayer_terminal.View.Auth;
 using taxpayer_terminal.ViewModels;
 
 namespace taxpayer_terminal.View.UserControls

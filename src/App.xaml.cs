@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace taxpayer_terminal
+{
+    public partial class App : Application
+    {
+    }
+}
