@@ -108,6 +108,12 @@ namespace taxpayer_terminal.Helpers
         private void PerformLogout()
         {
             Stop(); // ⚠️ prevent repeated logout
+            // The 30-second warning comes first; "keep working" starts a new idle period.
+            if (InactivityDialog.ShowInactivityWarning())
+            {
+                Start(IdleMode.LoggedIn);
+                return;
+            }
             SafeLogout();
         }
 

@@ -244,6 +244,7 @@ namespace taxpayer_terminal.Services
         FROM TEL_MOVEMENT_ORDER h
         INNER JOIN TEL_SAILPOINT s ON h.TO_SAILPOTIN = s.ID
         WHERE h.SELLER_ID = :sellerId
+          AND (:isSellerAdmin = 1 OR h.USER_ID = :userId)
           AND (:searchText IS NULL 
                OR h.CAR_NO LIKE '%' || :searchText || '%' 
                OR h.ORDER_NOTE LIKE '%' || :searchText || '%'
@@ -257,6 +258,9 @@ namespace taxpayer_terminal.Services
                 {
                     cmd.BindByName = true;
                     cmd.Parameters.Add("sellerId", OracleDbType.Varchar2).Value = sellerId;
+                    // The same ownership filter as GetPagedMovementOrders, so the page count matches.
+                    cmd.Parameters.Add("isSellerAdmin", OracleDbType.Int32).Value = UserSession.Role == "seller_admin" ? 1 : 0;
+                    cmd.Parameters.Add("userId", OracleDbType.Int32).Value = UserSession.UserId;
                     cmd.Parameters.Add("searchText", OracleDbType.Varchar2).Value = string.IsNullOrWhiteSpace(searchText) ? (object)DBNull.Value : searchText;
 
                     conn.Open();

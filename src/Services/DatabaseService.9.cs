@@ -169,7 +169,9 @@ namespace taxpayer_terminal.Services
                             {
                                 Id = Convert.ToInt32(reader["ID"]),
                                 CreateDate = ((DateTimeOffset)reader["CREATE_DATE"]).DateTime,
-                                STATUS = reader["STATUS"]?.ToString()
+                                STATUS = reader["STATUS"]?.ToString(),
+                                Status = reader["STATUS"]?.ToString(),
+                                InvoiceNo = invoiceNo
                             };
                         }
                     }

@@ -78,6 +78,13 @@ namespace taxpayer_terminal.View
                 // 2. UPDATE UI THREAD (Calculations and Form assignments)
                 if (inv1 != null)
                 {
+                    // The form reads the header under InvoiceDataModel's names.
+                    inv = new InvoiceDataModel
+                    {
+                        ShowDate = inv1.ShowDate, Buyertin = inv1.BuyerTin, Note = inv1.Note, Phone = inv1.Phone,
+                        Buyerarname = inv1.BuyerName, Buyerenname = inv1.Buyerenname, Payamount = inv1.AMOUNT,
+                        Taxamount = inv1.TaxAmount, BuyerNatId = inv1.BuyerNatId, DisCount = inv1.DisCount, invoiceTypes = inv1.invoiceTypes
+                    };
                     // Update Interface assignments
                     ShowDate.Text = inv.ShowDate;
                     Buyertin.Text = inv.Buyertin;

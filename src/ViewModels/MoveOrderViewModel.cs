@@ -528,9 +528,20 @@ namespace taxpayer_terminal.ViewModels
         private async void ExecutePrint()
         {
             var orders = new List<MovementOrderPrintModel>();
+            int sellerId = Convert.ToInt32(_currentUser.seller_Id);
+            bool reserved = false;
 
             try
             {
+                // The order is reserved for this print (PRINT_COPY 2), so it can't be cancelled or
+                // printed elsewhere meanwhile; the print then completes or releases it.
+                reserved = _db.TryReserveMovementOrderPrint(OrderId, sellerId);
+                if (!reserved)
+                {
+                    ErrorToast.Show("لا يمكن طباعة إذن النقل");
+                    return;
+                }
+
                 // Runs synchronously on the UI thread. If no order is found, an empty list goes to
                 // the generator.
                 var order = _db.GetMovementOrderForPrint(OrderId);
@@ -543,11 +554,13 @@ namespace taxpayer_terminal.ViewModels
                 bool printed =
                     await PrintService.ShowPdfPreviewAndPrint(doc , title :  " إذن النقل");
 
-                // The print count is stored only when the preview reports an actual print. The
-                // local PrintCopy is left as is, because the screen navigates away next.
+                // The print is stored only when the preview reports an actual print. The local
+                // PrintCopy is left as is, because the screen navigates away next.
+                if (!printed)
+                    _db.ReleaseMovementOrderPrint(OrderId, sellerId);
                 if (printed)
                 {
-                    _db.UpdateMoveOrderPrintCopy(OrderId);
+                    _db.CompleteMovementOrderPrint(OrderId, sellerId);
                     IsBusy = true;
                     try
                     {
@@ -561,6 +574,8 @@ namespace taxpayer_terminal.ViewModels
             }
             catch (Exception ex)
             {
+                if (reserved)
+                    _db.ReleaseMovementOrderPrint(OrderId, sellerId);
                 ErrorToast.Show($"خطأ أثناء الطباعة: {ex.Message}");
             }
         }

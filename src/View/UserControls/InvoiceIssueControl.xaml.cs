@@ -472,6 +472,8 @@ namespace taxpayer_terminal.View.UserControls
                     if (_db.isSave)
                     {
                         INVOICENO.Text = _db.invoice_no;
+                        // The issued invoice is the one that the print and request buttons act on.
+                        selected_invoice = new Services.DatabaseService().GetInvoiceByNO(_db.invoice_no);
                         Bserach1.Visibility = Visibility.Hidden;
                         Bserach_name.Visibility = Visibility.Hidden;
                         additem.IsEnabled = false;
@@ -1679,7 +1681,7 @@ namespace taxpayer_terminal.View.UserControls
                         // This status text is set on the local invoice object only. Status checks
                         // here test for "ISSUED", so any pending status blocks further requests
                         // and printing.
-                        selected_invoice.Status = "PEND_REPRENT";
+                        selected_invoice.Status = "PEND_REPRINT";
                         SuccessToast.Show("تم إرسال طلب إعادة الطباعة بنجاح");
                     }
                 }

@@ -471,8 +471,8 @@ namespace taxpayer_terminal.View.UserControls
                     // The session items are saved, not the recomputed copies in serv_items. When
                     // they pass Check_inv_total they match field for field anyway.
                     _db.InsertInvoiceWithDetails_offline(inv, SessionService.ServItem);
-                    // On success the screen is locked against further edits and the app navigates
-                    // home. When isSave is false, nothing is reported here and the spinner is
+                    // On success the screen is locked against further edits and offers the print.
+                    // When isSave is false, nothing is reported here and the spinner is
                     // hidden after the try block.
                     if (_db.isSave)
                     {
@@ -483,7 +483,9 @@ namespace taxpayer_terminal.View.UserControls
                         r_b2b.IsEnabled = false;
                         r_b2c.IsEnabled = false;
                         BtnClear.Visibility = Visibility.Hidden;
-                        SimpleMessenger.Send("NavigateToHome");
+                        // The saved invoice is offered for printing; printing then goes home.
+                        selected_invoice = new DatabaseService().GetInvoiceByNO(inv.INVOICENO);
+                        PrintInvs.Visibility = Visibility.Visible;
                         CreateInv.Visibility = Visibility.Collapsed;
 
                         AppSpinner.Hide();

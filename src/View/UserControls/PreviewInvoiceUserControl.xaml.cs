@@ -325,7 +325,7 @@ namespace taxpayer_terminal.View.UserControls
 
                 if (success)
                 {
-                    selected_invoice.Status = "PEND_REPRENT";
+                    selected_invoice.Status = "PEND_REPRINT";
                     SuccessToast.Show("تم إرسال طلب إعادة الطباعة بنجاح");
                 }
             }
