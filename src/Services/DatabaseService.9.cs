@@ -196,7 +196,7 @@ namespace taxpayer_terminal.Services
                 : " AND (UNIT_NAME LIKE :pSearch OR UPPER(UNIT_NAME_EN) LIKE :pSearch)";
 
             string query = "SELECT COUNT(*) FROM TEL_MEASURING_UNIT " +
-                           "WHERE SELLER_ID = :pSellerId " + searchFilter;
+                           "WHERE SELLER_ID = :pSellerId AND STATUS = 'Y' " + searchFilter;
 
             try
             {

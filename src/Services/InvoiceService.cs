@@ -2732,9 +2732,9 @@ and   invoice_no = :iv";
 
                 sql = iv_t == 2 ? sql_0 : sql_1;
                 using (OracleConnection conn = new OracleConnection(ConnectionString))
-                using (OracleCommand cmd = new OracleCommand(sql, conn))
+                using (OracleCommand cmd = new OracleCommand(sql, conn) { BindByName = true })
                 {
-                    cmd.Parameters.Add("@Name", "%" + buyerName + "%");
+                    cmd.Parameters.Add("Name", "%" + buyerName + "%");
                     conn.Open();
                     using (OracleDataReader reader = cmd.ExecuteReader())
                     {
@@ -2757,9 +2757,9 @@ and   invoice_no = :iv";
                 if (FoundBuyersList.Count == 0 && iv_t == 1)
                 {
                     using (OracleConnection conn = new OracleConnection(ConnectionString))
-                    using (OracleCommand cmd = new OracleCommand(sql_2, conn))
+                    using (OracleCommand cmd = new OracleCommand(sql_2, conn) { BindByName = true })
                     {
-                        cmd.Parameters.Add("@Name", "%" + buyerName + "%");
+                        cmd.Parameters.Add("Name", "%" + buyerName + "%");
                         conn.Open();
                         using (OracleDataReader reader = cmd.ExecuteReader())
                         {
@@ -2786,9 +2786,9 @@ and   invoice_no = :iv";
                     if (!hasrows)
                     {
                         using (OracleConnection conn = new OracleConnection(ConnectionString))
-                        using (OracleCommand cmd = new OracleCommand(sql_3, conn))
+                        using (OracleCommand cmd = new OracleCommand(sql_3, conn) { BindByName = true })
                         {
-                            cmd.Parameters.Add("@Name", "%" + buyerName + "%");
+                            cmd.Parameters.Add("Name", "%" + buyerName + "%");
                             conn.Open();
                             using (OracleDataReader reader = cmd.ExecuteReader())
                             {
