@@ -202,7 +202,6 @@ namespace taxpayer_terminal.Models
     public string BRANCH_ADDRESS { get; set; }
     public string BRANCH_Name { get; set; }
     public string Branch_Name { get; set; }
-    public string Commodity { get; set; }
     public string CompanyName { get; set; }
     public string CompanyTin { get; set; }
     public string D_Name { get; set; }
@@ -228,7 +227,9 @@ namespace taxpayer_terminal.Models
     public decimal ToursFees { get; set; }
     public decimal VisitNationalFees { get; set; }
     public decimal TotalAmountAfterDiscount { get; set; }
-    public decimal? LDU { get; set; }
+    // The invoice layout (InvoicePdfGenerator) reads a line's product and count under these names.
+    public string Commodity => ProductName;
+    public decimal? LDU => QuantityNo;
 }
 
     public class LoginResponse
@@ -351,29 +352,31 @@ namespace taxpayer_terminal.Models
         // إجمالي الكمية بالحاوية
         public decimal TotalOrderQty { get; set; }
 
-        // قائمة أصناف الحاوية
         public string? ToSalepointAddress { get; set; }
         public string? FromSalepointName { get; set; }
         public string? FromStateName { get; set; }
         public string? FromCityName { get; set; }
         public string? FromSalepointAddress { get; set; }
-        public string? ORDER_NO { get; set; }
-        public string? COMPANYNAME { get; set; }
-        public string? COMPANYTIN { get; set; }
         public string? DRIVERNAME { get; set; }
-        public string? RECEIVERNAME { get; set; }
-        public string? RECEIVERTIN { get; set; }
-        public string? TRUCKNO { get; set; }
-        public string? TRAILOR_TRUCKNO { get; set; }
         public string? DRIVER_MOBILE { get; set; }
         public string? DRIVERMOBILE { get; set; }
-        public string? STATION_NAME { get; set; }
-        public string? ASSIGN_USER_NAME { get; set; }
         public string? CARRIER_ROAD { get; set; }
         public string? STATUSNAME { get; set; }
-        public DateTime ORDER_DATE { get; set; }
+        // The permit layout (InvoicePdfGenerator.PrintMoveOrder) reads the order under these names:
+        // the seller moves its own goods, so it is both the carrier and the receiver.
+        public string ORDER_NO => OrderId.ToString();
+        public DateTime ORDER_DATE => CreateDate;
+        public string? COMPANYNAME => SellerName;
+        public string? COMPANYTIN => SellerTin;
+        public string? RECEIVERNAME => SellerName;
+        public string? RECEIVERTIN => SellerTin;
+        public string? TRUCKNO => CarNo;
+        public string? TRAILOR_TRUCKNO => TrailerNo;
+        public string STATION_NAME => FullDestination;
+        public string? ASSIGN_USER_NAME => FullName;
         public decimal? TOTAL_WEIGHT { get; set; }
         public decimal? PRICE { get; set; }
+        // قائمة أصناف الحاوية
         public List<MovementOrderLine> Items { get; set; } = new List<MovementOrderLine>();
     }
     public class RequestHistory

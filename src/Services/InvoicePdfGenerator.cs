@@ -27,6 +27,7 @@ namespace taxpayer_terminal.Services
             // QuestPDF refuses to generate a document without a license setting. This is a
             // process-wide static, set again on each call so every entry point works on its own.
             QuestPDF.Settings.License = LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true; // the documents name Calibri, an installed font
             // Throws InvalidOperationException when orders is empty, so callers must pass at least
             // one order. The first order only supplies the QR link; every other field on a page
             // comes from the loop variable for that page.
@@ -463,6 +464,7 @@ namespace taxpayer_terminal.Services
         public static byte[] Generate(List<InvoicePrintDto> items)
         {
             QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true; // the documents name Calibri, an installed font
             // As in PrintMoveOrder, this throws on an empty list. The header, carrier and vehicle
             // fields, the QR link and the invoice-level totals all come from this first item; only
             // the goods table walks every item.
@@ -974,6 +976,7 @@ namespace taxpayer_terminal.Services
         public static byte[] GeneratePreview(List<InvoicePrintDto> items)
         {
             QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true; // the documents name Calibri, an installed font
             // Throws on an empty list, as in Generate.
             var first = items.First();
 
