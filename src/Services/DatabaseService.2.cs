@@ -243,13 +243,17 @@ namespace taxpayer_terminal.Services
         SELECT COUNT(*) 
         FROM TEL_MOVEMENT_ORDER h
         INNER JOIN TEL_SAILPOINT s ON h.TO_SAILPOTIN = s.ID
+        LEFT JOIN TEL_SAILPOINT fs ON fs.ID = h.FROM_SAILPOINT
         WHERE h.SELLER_ID = :sellerId
           AND (:isSellerAdmin = 1 OR h.USER_ID = :userId)
           AND (:searchText IS NULL 
                OR h.CAR_NO LIKE '%' || :searchText || '%' 
                OR h.ORDER_NOTE LIKE '%' || :searchText || '%'
                OR TO_CHAR(h.CREATE_DATE, 'dd-mm-yyyy') LIKE '%' || :searchText || '%'
-               OR s.NAME_AR LIKE '%' || :searchText || '%')";
+               OR s.NAME_AR LIKE '%' || :searchText || '%'
+               OR fs.NAME_AR LIKE '%' || :searchText || '%'
+               OR TO_CHAR(h.ID) LIKE '%' || :searchText || '%'
+               OR CASE WHEN NVL(h.STATUS, 'ISSUED') = 'CANCELLED' THEN 'ملغي' ELSE 'ساري' END LIKE '%' || :searchText || '%')";
 
             try
             {
@@ -258,10 +262,11 @@ namespace taxpayer_terminal.Services
                 {
                     cmd.BindByName = true;
                     cmd.Parameters.Add("sellerId", OracleDbType.Varchar2).Value = sellerId;
-                    // The same ownership filter as GetPagedMovementOrders, so the page count matches.
+                    // The same ownership and search filters as GetPagedMovementOrders, so the page
+                    // count matches.
                     cmd.Parameters.Add("isSellerAdmin", OracleDbType.Int32).Value = UserSession.Role == "seller_admin" ? 1 : 0;
                     cmd.Parameters.Add("userId", OracleDbType.Int32).Value = UserSession.UserId;
-                    cmd.Parameters.Add("searchText", OracleDbType.Varchar2).Value = string.IsNullOrWhiteSpace(searchText) ? (object)DBNull.Value : searchText;
+                    cmd.Parameters.Add("searchText", OracleDbType.Varchar2).Value = string.IsNullOrWhiteSpace(searchText) ? (object)DBNull.Value : searchText.Trim();
 
                     conn.Open();
                     object result = cmd.ExecuteScalar();

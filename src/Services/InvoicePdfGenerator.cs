@@ -192,7 +192,7 @@ namespace taxpayer_terminal.Services
                                    .AlignLeft()
                                    .Text(t =>
                                    {
-                                       t.Span(order.STATION_NAME ?? "N/A")
+                                       t.Span($"{order.FromStateName} - {order.FromCityName} - {order.FromSalepointName}")
                                         .FontSize(12)
                                         .Bold().BackgroundColor(Colors.Grey.Lighten5);
                                    });
@@ -332,6 +332,18 @@ namespace taxpayer_terminal.Services
                                     header.Cell().Element(GridCellStyle).Text("سعر التحميل").SemiBold().AlignCenter();
                                     header.Cell().Element(GridCellStyle).Text("الإجمالي").SemiBold().AlignCenter();
                                 });
+
+                                // One row per line of the order; weight and prices are not kept
+                                // for movement orders, so those cells stay empty.
+                                int n = 1;
+                                foreach (var line in order.Items)
+                                {
+                                    table.Cell().Element(GridCellStyle).Text((n++).ToString()).AlignCenter();
+                                    table.Cell().Element(GridCellStyle).Text(line.ProductName ?? "");
+                                    table.Cell().Element(GridCellStyle).Text($"{line.Quantity:0.##} {line.UnitName}").AlignCenter();
+                                    for (int k = 0; k < 3; k++)
+                                        table.Cell().Element(GridCellStyle).Text("");
+                                }
 
                             }); col.Item().Element(SectionTitleStyle).Text("الاجماليات")
          .FontSize(12).Bold().AlignCenter();

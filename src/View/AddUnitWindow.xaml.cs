@@ -109,7 +109,7 @@ public partial class AddUnitWindow : Window, IComponentConnector
                 UnitNameAr = TxtUnitAr.Text,
                 UnitNameEn = TxtUnitEn.Text
             };
-            string pName = TxtUnitEn.Text.Trim();
+            string pName = TxtUnitAr.Text.Trim();
             var db = new DatabaseService();
             bool isDuplicate = await Task.Run(() => db.IsUnitNameExists(pName, _sellerId, _isEditMode, null));
             

@@ -281,7 +281,8 @@ namespace taxpayer_terminal.ViewModels
 
                 IsDataBusy = true; 
                 // The cache must be loaded before the main window and its view model are created.
-                await DataCacheService.Instance.InitializeAsync();
+                // Refreshed, so the lists are this seller's after another user logged out.
+                await DataCacheService.Instance.RefreshAsync();
                 IsDataBusy = false;
                 var mainWindowInstance = new Main { DataContext = new MainViewModel(response)};
                 mainWindowInstance.Show();

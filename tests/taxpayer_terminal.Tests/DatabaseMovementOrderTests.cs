@@ -67,7 +67,8 @@ namespace taxpayer_terminal.Tests
 
             var page1 = Assert.Single(_db.GetPagedMovementOrders(s.Seller, 1, 1, null));
             var page2 = Assert.Single(_db.GetPagedMovementOrders(s.Seller, 2, 1, null));
-            Assert.Equal((2, 1), (_db.GetOrdersCount(seller), _db.GetOrdersCount(seller, "111")));
+            // The count searches the same fields as the page, the origin sale point among them.
+            Assert.Equal((2, 1, 2), (_db.GetOrdersCount(seller), _db.GetOrdersCount(seller, "111"), _db.GetOrdersCount(seller, " مقر ")));
             Assert.Equal((admins, mine), (page1.Id, page2.Id));
             Assert.Equal(("مقر", "فرع", "ساري", 2, 12m), (page1.FromSailpointName, page1.ToSailpointName, page1.StatusAr, page1.LineCount, page1.TotalQuantity));
             Assert.Equal(mine, Assert.Single(_db.GetAllMovementOrders(s.Seller, "111")).Id);
