@@ -204,7 +204,6 @@ namespace taxpayer_terminal.Models
     public string Branch_Name { get; set; }
     public string CompanyName { get; set; }
     public string CompanyTin { get; set; }
-    public string D_Name { get; set; }
     public string DestinationName { get; set; }
     public string DriverMobile { get; set; }
     public string DriverName { get; set; }
@@ -212,12 +211,8 @@ namespace taxpayer_terminal.Models
     public string MotionNo { get; set; }
     public string Nationality { get; set; }
     public string POS_SERIAL_NO { get; set; }
-    public string ReceiverTinPrint { get; set; }
     public string ResponsibleName { get; set; }
     public string RoadName { get; set; }
-    public string S_Name { get; set; }
-    public string TaxCredentialsDate { get; set; }
-    public string Taxpayer_Name { get; set; }
     public string TaxpayerMobile { get; set; }
     public string TrailorTruckNo { get; set; }
     public string TruckNo { get; set; }
@@ -227,9 +222,15 @@ namespace taxpayer_terminal.Models
     public decimal ToursFees { get; set; }
     public decimal VisitNationalFees { get; set; }
     public decimal TotalAmountAfterDiscount { get; set; }
-    // The invoice layout (InvoicePdfGenerator) reads a line's product and count under these names.
+    // The invoice layout (InvoicePdfGenerator) reads the invoice under these names: the seller
+    // provides the service to the buyer.
     public string Commodity => ProductName;
     public decimal? LDU => QuantityNo;
+    public string TaxCredentialsDate => CreateDate.ToString("dd-MM-yyyy");
+    public string Taxpayer_Name => SellerName;
+    public string S_Name => SellerName;
+    public string D_Name => BuyerName;
+    public string ReceiverTinPrint => string.IsNullOrEmpty(BuyerTin) ? NatId : BuyerTin;
 }
 
     public class LoginResponse

@@ -426,15 +426,15 @@ namespace taxpayer_terminal.Services
         }
 
         /// <summary>
-        /// Role names are matched exactly and case-sensitively. Any role other than these two gets
-        /// an empty list.
+        /// Role names are matched exactly and case-sensitively. Any role other than these gets an
+        /// empty list.
         /// </summary>
         public List<TelInvoice> GetInvoices(string sellerId, string role, string userId)
         {
-            if (role == "ADMINISTRATOR")
+            if (role == "ADMINISTRATOR" || role == "seller_admin")
             {
-                // An administrator with a blank sellerId gets no seller filter, which means
-                // invoices from every seller.
+                // An administrator or the seller's admin with a blank sellerId gets no seller
+                // filter, which means invoices from every seller.
                 return GetAllMatchingInvoices(col1: "SALER_ID", val1: sellerId);
             }
 

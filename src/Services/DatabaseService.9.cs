@@ -169,9 +169,7 @@ namespace taxpayer_terminal.Services
                             {
                                 Id = Convert.ToInt32(reader["ID"]),
                                 CreateDate = ((DateTimeOffset)reader["CREATE_DATE"]).DateTime,
-                                STATUS = reader["STATUS"]?.ToString(),
-                                Status = reader["STATUS"]?.ToString(),
-                                InvoiceNo = invoiceNo
+                                STATUS = reader["STATUS"]?.ToString()
                             };
                         }
                     }

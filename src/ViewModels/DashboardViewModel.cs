@@ -358,6 +358,7 @@ namespace taxpayer_terminal.ViewModels
                     // are kept.
                     if (buyersData != null && buyersData.Count > 0)
                     {
+                        TopBuyersList = new ObservableCollection<BuyerRow>(buyersData.Select(x => new BuyerRow { BuyerName = x.Key, TotalAmount = x.Value }));
                         List<string> processedLabels = new List<string>();
                         ChartValues<SalesPoint> buyerPoints = new ChartValues<SalesPoint>();
                         foreach (var item in buyersData)

@@ -67,6 +67,7 @@ namespace taxpayer_terminal.Tests
             Assert.Equal(new Dictionary<string, double> { ["سكر"] = 4 }, _db.GetTopSoldItems(seller, "seller_admin"));
             Assert.Equal(DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month), days.Count);
             Assert.Equal(110d, days[DateTime.Today.Day]);
+            Assert.Equal(5, _db.GetInvoices(seller, "seller_admin", null).Count);
         }
     }
 }

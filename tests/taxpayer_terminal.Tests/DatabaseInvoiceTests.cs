@@ -49,7 +49,7 @@ namespace taxpayer_terminal.Tests
             var print = _db.GetInvoiceForPrint(id, s.Issuer);
 
             Assert.Equal(("مؤسسة الفجر", 100m, 17m, "1"), (header.BuyerName, header.AMOUNT, header.TaxAmount, header.invoiceTypes));
-            Assert.Equal((id, "ISSUED", no), (byNo.Id, byNo.Status, byNo.InvoiceNo));
+            Assert.Equal((id, "ISSUED"), (byNo.Id, byNo.STATUS));
             var line = Assert.Single(print);
             Assert.Equal((no, "بائع اختبار", "سكر", "كرتونة", 2m), (line.Invoice_No, line.SellerName, line.ProductName, line.UnitName, line.QuantityNo));
             Assert.Equal(("مصدر اختبار", "الجنيه السوداني", 2), (line.FullName, line.CurrencyName, line.SellerPrintMax));

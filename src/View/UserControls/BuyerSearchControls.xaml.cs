@@ -426,7 +426,8 @@ namespace taxpayer_terminal.View.UserControls
 
         private void Button_Click_exit(object sender, RoutedEventArgs e)
         {
-            Window.GetWindow(this)?.Close();
+            // The screen is shown inside the main window: leaving it goes back home.
+            SimpleMessenger.Send("NavigateToHome");
         }
 
 

@@ -472,8 +472,6 @@ namespace taxpayer_terminal.View.UserControls
                     if (_db.isSave)
                     {
                         INVOICENO.Text = _db.invoice_no;
-                        // The issued invoice is the one that the print and request buttons act on.
-                        selected_invoice = new Services.DatabaseService().GetInvoiceByNO(_db.invoice_no);
                         Bserach1.Visibility = Visibility.Hidden;
                         Bserach_name.Visibility = Visibility.Hidden;
                         additem.IsEnabled = false;
