@@ -17,8 +17,9 @@ namespace taxpayer_terminal.View
         public ReasonDialog()
         {
             InitializeComponent();
-            // With this set, the XAML can bind directly to WindowTitle and ContentHeader.
-            this.DataContext = this; // Allow binding to the Window properties
+            // Set once the window loads, after the caller has set WindowTitle and ContentHeader, so
+            // the XAML bindings read the caller's values.
+            Loaded += (s, e) => this.DataContext = this;
         }
 
         private void Confirm_Click(object sender, RoutedEventArgs e)
