@@ -556,8 +556,6 @@ namespace taxpayer_terminal.ViewModels
 
                 // The print is stored only when the preview reports an actual print. The local
                 // PrintCopy is left as is, because the screen navigates away next.
-                if (!printed)
-                    _db.ReleaseMovementOrderPrint(OrderId, sellerId);
                 if (printed)
                 {
                     _db.CompleteMovementOrderPrint(OrderId, sellerId);
@@ -571,6 +569,8 @@ namespace taxpayer_terminal.ViewModels
                         IsBusy = false;
                     }
                 }
+                else
+                    _db.ReleaseMovementOrderPrint(OrderId, sellerId);
             }
             catch (Exception ex)
             {
