@@ -27,7 +27,7 @@ namespace taxpayer_terminal.Services
             // QuestPDF refuses to generate a document without a license setting. This is a
             // process-wide static, set again on each call so every entry point works on its own.
             QuestPDF.Settings.License = LicenseType.Community;
-            QuestPDF.Settings.UseSystemFonts = true; // the documents name Calibri, an installed font
+            QuestPDF.Settings.UseSystemFonts = true; // installed fonts: Calibri, then Arial for the Arabic letters Calibri lacks
             // Throws InvalidOperationException when orders is empty, so callers must pass at least
             // one order. The first order only supplies the QR link; every other field on a page
             // comes from the loop variable for that page.
@@ -71,7 +71,7 @@ namespace taxpayer_terminal.Services
                         // width.
                         page.Size(PageSizes.A4);
                         page.Margin(20);
-                        page.DefaultTextStyle(x => x.FontSize(12).FontFamily("Calibri"));
+                        page.DefaultTextStyle(x => x.FontSize(12).FontFamily("Calibri", "Arial"));
                         // The background layer is drawn beneath the header and content of every
                         // page in this section, so the watermark never takes space from the
                         // layout. Lighten3 keeps it faint under the text printed over it.
@@ -476,7 +476,7 @@ namespace taxpayer_terminal.Services
         public static byte[] Generate(List<InvoicePrintDto> items)
         {
             QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
-            QuestPDF.Settings.UseSystemFonts = true; // the documents name Calibri, an installed font
+            QuestPDF.Settings.UseSystemFonts = true; // installed fonts: Calibri, then Arial for the Arabic letters Calibri lacks
             // As in PrintMoveOrder, this throws on an empty list. The header, carrier and vehicle
             // fields, the QR link and the invoice-level totals all come from this first item; only
             // the goods table walks every item.
@@ -518,7 +518,7 @@ namespace taxpayer_terminal.Services
                 {
                     page.Size(PageSizes.A4);
                     page.Margin(20);
-                    page.DefaultTextStyle(x => x.FontSize(11).FontFamily("Calibri"));
+                    page.DefaultTextStyle(x => x.FontSize(11).FontFamily("Calibri", "Arial"));
 
                     // الترويسة
                     page.Header().Column(col =>
@@ -988,7 +988,7 @@ namespace taxpayer_terminal.Services
         public static byte[] GeneratePreview(List<InvoicePrintDto> items)
         {
             QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
-            QuestPDF.Settings.UseSystemFonts = true; // the documents name Calibri, an installed font
+            QuestPDF.Settings.UseSystemFonts = true; // installed fonts: Calibri, then Arial for the Arabic letters Calibri lacks
             // Throws on an empty list, as in Generate.
             var first = items.First();
 
@@ -1022,7 +1022,7 @@ namespace taxpayer_terminal.Services
                 {
                     page.Size(PageSizes.A4);
                     page.Margin(20);
-                    page.DefaultTextStyle(x => x.FontSize(11).FontFamily("Calibri"));
+                    page.DefaultTextStyle(x => x.FontSize(11).FontFamily("Calibri", "Arial"));
                     // This watermark is what visually separates the preview from the final
                     // invoice, which has no background layer.
                     page.Background()

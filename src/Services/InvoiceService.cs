@@ -1946,9 +1946,7 @@ and   invoice_no = :iv";
                 {
                    
                     cmd.Parameters.Add("sell_id", OracleDbType.Varchar2).Value = sell_id;
-                    cmd.Parameters.Add("pt", OracleDbType.Varchar2).Value = pt;
                     cmd.Parameters.Add("invo", OracleDbType.Varchar2).Value = invo;
-                    cmd.Parameters.Add("inv_date", OracleDbType.Date).Value = inv_date;
                     cmd.BindByName = true;
                     conn.Open();
                     using (OracleDataReader reader = await cmd.ExecuteReaderAsync())

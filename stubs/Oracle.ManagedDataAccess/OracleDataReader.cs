@@ -1,7 +1,9 @@
 // Stand-in for the Oracle client that hands the work to PostgreSQL (see OracleCommand.cs): rows come
 // back as the real client gives them: every number as decimal (Oracle NUMBER), column names in
-// upper case, a TIMESTAMP WITH TIME ZONE as DateTimeOffset in local time, and a typed getter that
-// does not fit the column's type throws InvalidCastException.
+// upper case, a TIMESTAMP WITH TIME ZONE as DateTimeOffset in local time, GetString gives the text
+// of a number or date column, and another typed getter that does not fit the column's type throws
+// InvalidCastException. The rows are read in full when the command runs, so that, as with the real
+// client, the connection takes further commands while a reader of it is open.
 using System.Globalization;
 using Npgsql;
 
@@ -9,54 +11,77 @@ namespace Oracle.ManagedDataAccess.Client
 {
     public sealed class OracleDataReader : IDisposable
     {
-        private readonly NpgsqlDataReader _inner;
+        private readonly string[] _names, _typeNames;
+        private readonly Type[] _types;
+        private readonly List<object[]> _rows = new();
+        private int _row = -1;
 
-        internal OracleDataReader(NpgsqlDataReader inner) { _inner = inner; }
+        internal OracleDataReader(NpgsqlDataReader inner)
+        {
+            using (inner)
+            {
+                _names = Enumerable.Range(0, inner.FieldCount).Select(inner.GetName).ToArray();
+                _typeNames = Enumerable.Range(0, inner.FieldCount).Select(inner.GetDataTypeName).ToArray();
+                _types = Enumerable.Range(0, inner.FieldCount).Select(inner.GetFieldType).ToArray();
+                while (inner.Read())
+                {
+                    var values = new object[inner.FieldCount];
+                    inner.GetValues(values);
+                    _rows.Add(values);
+                }
+            }
+        }
 
-        public int FieldCount => _inner.FieldCount;
+        public int FieldCount => _names.Length;
 
-        public bool HasRows => _inner.HasRows;
+        public bool HasRows => _rows.Count > 0;
 
         public object this[int i] => GetValue(i);
 
         public object this[string name] => GetValue(GetOrdinal(name));
 
-        public bool Read() => OracleException.Wrap(() => _inner.Read());
+        public bool Read() => ++_row < _rows.Count;
 
-        public Task<bool> ReadAsync() => OracleException.WrapAsync(() => _inner.ReadAsync());
+        public Task<bool> ReadAsync() => Task.FromResult(Read());
 
         public string GetName(int i)
         {
-            string name = _inner.GetName(i);
+            string name = _names[i];
             return name == name.ToLowerInvariant() ? name.ToUpperInvariant() : name;
         }
 
         public int GetOrdinal(string name)
         {
             for (int i = 0; i < FieldCount; i++)
-                if (string.Equals(_inner.GetName(i), name, StringComparison.OrdinalIgnoreCase)) return i;
+                if (string.Equals(_names[i], name, StringComparison.OrdinalIgnoreCase)) return i;
             throw new IndexOutOfRangeException("Unable to find specified column in result set");
         }
 
         public Type GetFieldType(int i)
         {
-            var t = _inner.GetFieldType(i);
-            if (t == typeof(DateTime) && _inner.GetDataTypeName(i).Contains("with time zone")) return typeof(DateTimeOffset);
+            var t = _types[i];
+            if (t == typeof(DateTime) && _typeNames[i].Contains("with time zone")) return typeof(DateTimeOffset);
             return IsNumber(t) ? typeof(decimal) : t;
         }
 
-        public bool IsDBNull(int i) => _inner.IsDBNull(i);
+        public bool IsDBNull(int i) => _rows[_row][i] is DBNull;
 
         public object GetValue(int i)
         {
-            object v = _inner.GetValue(i);
+            object v = _rows[_row][i];
             if (v is DBNull) return v;
             if (IsNumber(v.GetType())) return Convert.ToDecimal(v, CultureInfo.InvariantCulture);
             if (v is DateTime d && d.Kind == DateTimeKind.Utc) return new DateTimeOffset(d).ToLocalTime();
             return v;
         }
 
-        public string GetString(int i) => Get<string>(i);
+        /// <summary>As the real client: the text of a number (no trailing zeros, as Oracle keeps a NUMBER) or a date.</summary>
+        public string GetString(int i) => GetValue(i) switch
+        {
+            decimal d => (d / 1.000000000000000000000000000000000m).ToString(CultureInfo.InvariantCulture),
+            DateTime or DateTimeOffset => GetValue(i).ToString(),
+            _ => Get<string>(i)
+        };
 
         public decimal GetDecimal(int i) => Get<decimal>(i);
 
@@ -78,13 +103,13 @@ namespace Oracle.ManagedDataAccess.Client
         {
             object v = GetValue(i);
             if (v is T t) return t;
-            throw new InvalidCastException($"Column {GetName(i)} ({_inner.GetDataTypeName(i)}) cannot be read as {typeof(T).Name}");
+            throw new InvalidCastException($"Column {GetName(i)} ({_typeNames[i]}) cannot be read as {typeof(T).Name}");
         }
 
         private static bool IsNumber(Type t) => t == typeof(short) || t == typeof(int) || t == typeof(long) || t == typeof(decimal) || t == typeof(double) || t == typeof(float);
 
-        public void Close() => _inner.Close();
+        public void Close() { }
 
-        public void Dispose() => _inner.Dispose();
+        public void Dispose() { }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;
 using Xunit;
@@ -5,12 +6,11 @@ using Xunit;
 namespace taxpayer_terminal.Tests
 {
     /// <summary>
-    /// Jobs 13, 15-23: invoice quota, amount in words, server date, buyers, extra rates, the issued
-    /// invoice read back for printing. InvoiceService methods whose bodies name WPF types
-    /// (ErrorToast, SuccessToast, MessageBox) cannot be compiled on Linux and are not called here:
-    /// InsertInvoiceWithDetails_online/_offline, GereateInvoiceNo(_v2), check_invoice_offline,
-    /// BuyerSearchTin, Buyer_Search_tin_inv, BuyerSearchNat(NotActive), UpdateBuyer, DeteleBuyer,
-    /// LoadDataGrid, GetInvoiceid, LoadInvoiceItems*, GetSerId, GetTaxRate, GetProduct_item.
+    /// Jobs 13, 15-23: invoice quota, amount in words, server date, buyers, extra rates, issuing an
+    /// online and an offline invoice, the issued invoice read back for the detail window and for
+    /// printing. The services show a toast when they finish or fail; with the loadable WPF
+    /// reference assemblies (../wpf-refs) a toast throws NullReferenceException, so a test that
+    /// reaches one asserts what was stored.
     /// </summary>
     [Collection("Database")]
     public class DatabaseInvoiceTests
@@ -105,6 +105,81 @@ namespace taxpayer_terminal.Tests
 
             Assert.Equal((5m, 1, 1, 2), (rate.TaxRate, rate.multi, rate.divi, rate.TaxTypeId));
             Assert.Equal(new[] { 10 }, bySubCategory.Keys);
+        }
+    
+        [Fact]
+        public void Tin_search_finds_a_registered_taxpayer_and_then_the_added_buyer()
+        {
+            SessionService.InvoCreateTp = "1";
+            string active = "38" + Random.Shared.Next(100000000, 999999999), suspended = "37" + Random.Shared.Next(100000000, 999999999);
+            Db.Scalar("INSERT INTO all_tin (tin, ar_name, en_name, phone, physical_address, creg01_status) VALUES (:p0, 'شركة الشرق', 'East Co.', '+249 912 111 222', 'القضارف', 'ACTIVE'), (:p1, 'شركة موقوفة', 'Stopped Co.', '0912', 'سنار', 'SUSPENDED')", active, suspended);
+
+            Assert.Equal(2, _svc.BuyerSearchTin(active));
+            Assert.True(_svc.newbuyer);
+            Assert.Equal(("شركة الشرق", "0912111222", "القضارف"), (_svc.srbuyer.BUYER_NAME, _svc.srbuyer.PHONE, _svc.srbuyer.ADDRESS));
+            Assert.Equal(4, _svc.BuyerSearchTin(suspended));
+            Assert.Equal(0, _svc.BuyerSearchTin("399999999999"));
+
+            _svc.addBuyerTin(_svc.srbuyer);
+            Assert.Equal(1, new InvoiceService().BuyerSearchTin(active));
+        }
+
+        [Fact]
+        public void Detail_window_lists_the_lines_of_the_invoice_it_looks_up_by_number()
+        {
+            var s = Db.NewSeller();
+            int id = Db.AddInvoice(s.Seller, s.Issuer, 100, 17);
+            string no = Db.Text("SELECT invoice_no FROM tel_invoice WHERE id = :p0", id);
+
+            _svc.LoadInvoiceItems(_svc.GetInvoiceid(no, s.Seller.ToString()));
+
+            var line = Assert.Single(_svc.invoItem);
+            Assert.Equal(("مواد غذائية", "سكر", "كرتونة", "1", 17m), (line.SERVICENAME, line.PRODUCTNAME, line.UNITNAME, line.UNITId, line.TaxRate));
+            Assert.Equal((100m, 17m, 2m, 50m), (line.AMOUNT, line.TAX_AMOUNT, line.Quantity, line.Price));
+        }
+
+        private static InvoiceDataModel NewInvoice((int Seller, int Admin, int Issuer, int From, int To) s, int iusseStatus) => new()
+        {
+            Buyertin = "300000000002", Buyerarname = "مؤسسة الفجر", Buyerenname = "Alfajr Est.", BuyerNatId = "", Phone = "0912000002",
+            Sellerids = s.Seller.ToString(), Userids = s.Issuer.ToString(), invoiceTypes = "1", IusseStatus = iusseStatus, Note = "",
+            Payamount = 100, Taxamount = 17, Totaldis = 100, Total_tax = 17, Total_invoice = 117, Total_in_word = "مئة وسبعة عشر جنيه",
+            currency_id = Db.Sdg, App_ver = "1.0.5", CreateDate = DateTime.Now
+        };
+
+        private static ObservableCollection<InvoiceDetail> OneLine() => new()
+        {
+            new InvoiceDetail { SERVICEID = Db.Food, ProdId = Db.Sugar, CATID = 1, Quantity = 2, Price = 50, AMOUNT = 100, TAX_AMOUNT = 17, TaxRate = 17, multi = 1, divi = 1 }
+        };
+
+        [Fact]
+        public void Online_invoice_is_stored_with_its_lines_under_a_new_number()
+        {
+            var s = Db.NewSeller();
+
+            Assert.Throws<NullReferenceException>(() => _svc.InsertInvoiceWithDetails_online(NewInvoice(s, 1), OneLine())); // the success toast
+
+            Assert.True(_svc.isSave);
+            Assert.Matches($"^{DateTime.Now:yyMM}1{s.Seller:00000}1000001$", _svc.invoice_no);
+            int id = Db.Int("SELECT id FROM tel_invoice WHERE invoice_no = :p0 AND saler_id = :p1", _svc.invoice_no, s.Seller);
+            Assert.Equal("ISSUED|117", Db.Text("SELECT status || '|' || total_invoice FROM tel_invoice WHERE id = :p0", id));
+            Assert.Equal("2|17", Db.Text("SELECT quentity || '|' || rate_value FROM tel_invoice_detail WHERE invoice_id = :p0", id));
+        }
+
+        [Fact]
+        public async Task Offline_invoice_is_stored_under_its_paper_number_which_is_then_refused()
+        {
+            var s = Db.NewSeller();
+            string paper = "P" + Random.Shared.Next(100000, 999999);
+            var inv = NewInvoice(s, 2);
+            inv.INVOICENO = "OFF-" + paper;
+            inv.invoice_ref = paper;
+
+            Assert.Equal(0, await _svc.check_invoice_offline(s.Seller.ToString(), "1", paper, DateTime.Today));
+            Assert.Throws<NullReferenceException>(() => _svc.InsertInvoiceWithDetails_offline(inv, OneLine())); // the success toast
+
+            Assert.Equal("OFFLINE|" + paper + "|1", Db.Text("SELECT status || '|' || invoice_ref || '|' || (SELECT count(*) FROM tel_invoice_detail d WHERE d.invoice_id = i.id) FROM tel_invoice i WHERE invoice_no = :p0", inv.INVOICENO));
+            Assert.Equal(1, await _svc.check_invoice_offline(s.Seller.ToString(), "1", paper, DateTime.Today));
+            Assert.Equal(0, await _svc.check_invoice_offline(Db.Seller.ToString(), "1", paper, DateTime.Today));
         }
     }
 }
