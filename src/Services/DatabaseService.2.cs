@@ -90,15 +90,17 @@ namespace taxpayer_terminal.Services
 
 
         // اسم الدالة: GetTotalCount
-        // مدخلاتها: (string sellerId)
+        // مدخلاتها: (string sellerId, string search="")
         // مخرجاتها: int
         // ملخص وظيفتها: تُرجع العدد الكلي للخدمات النشطة بالنسبة لبائع معين
-        public int GetTotalCount(string sellerId)
+        public int GetTotalCount(string sellerId, string search = "")
         {
             string query = "SELECT COUNT(*) FROM TEL_PRODUCT WHERE seller_id = :seller_id AND STATUS = 'Y'";
 
             try
             {
+                // With a search, the products that GetServicesPaged finds are counted.
+                if (!string.IsNullOrWhiteSpace(search)) return ReadProductServices(sellerId, search, null, null).Count;
                 using (OracleConnection connection = new OracleConnection(ConnectionString))
                 using (OracleCommand command = new OracleCommand(query, connection))
                 {

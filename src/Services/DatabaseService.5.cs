@@ -369,27 +369,14 @@ namespace taxpayer_terminal.Services
             int idxTTOT = GetOrdinalSafe(r, "TOTAL_TAX");
             int idxPC = GetOrdinalSafe(r, "PRINT_COUNT");
 
-            string statusRaw = GetStringSafe(r, "STATUS")?.ToUpperInvariant();
-            
-            // For OFFLINE invoices, use INVOICE_REF as displayed invoice number
-            string displayInvoiceNo = GetStringSafe(r, "INVOICE_NO");
-            // statusRaw is upper-cased, so this check ignores case. Status itself is stored
-            // exactly as read.
-            if (statusRaw == "OFFLINE")
-            {
-                string invoiceRef = GetStringSafe(r, "INVOICE_REF");
-                if (!string.IsNullOrWhiteSpace(invoiceRef))
-                {
-                    // An OFFLINE invoice shows INVOICE_REF as its number only when the ref is not
-                    // blank. Otherwise INVOICE_NO is kept.
-                    displayInvoiceNo = invoiceRef;
-                }
-            }
-            
             var inv = new TelInvoice
             {
                 Id = idxID >= 0 && !r.IsDBNull(idxID) ? r.GetInt32(idxID) : 0,
-                InvoiceNo = displayInvoiceNo ?? string.Empty,
+                // The invoice keeps its own number, by which the detail window looks it up; the
+                // list, its tooltip and Excel show an OFFLINE invoice's paper number through
+                // DisplayInvoiceNo.
+                InvoiceNo = GetStringSafe(r, "INVOICE_NO") ?? string.Empty,
+                INVOICE_REF = GetStringSafe(r, "INVOICE_REF"),
                 CreateDate = idxCD >= 0 && !r.IsDBNull(idxCD) ? r.GetDateTime(idxCD) : DateTime.MinValue,
                 BuyerName = GetStringSafe(r, "BUYER_NAME"),
                 BuyerTin = GetStringSafe(r, "BUYER_TIN"),

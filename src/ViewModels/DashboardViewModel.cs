@@ -594,6 +594,9 @@ namespace taxpayer_terminal.ViewModels
             PreviousCurrencyCommand = new RelayCommand(PreviousDaily, null);
             NextMonthlyCommand = new RelayCommand(NextMonthly, null);
             PreviousMonthlyCommand = new RelayCommand(PreviousMonthly, null);
+            // The charts plot SalesPoint values: X is the point's index, Y its PlotValue.
+            SalesMapper = Mappers.Xy<SalesPoint>().X((point, index) => index).Y(point => point.PlotValue);
+            BuyerMapper = Mappers.Xy<SalesPoint>().X((point, index) => index).Y(point => point.PlotValue);
             LoadCurrencies();
         }
 

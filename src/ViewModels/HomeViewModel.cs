@@ -678,7 +678,7 @@ namespace taxpayer_terminal.ViewModels
             foreach (var inv in invoices)
             {
                 int col = 1;
-                ws.Cell(row, col++).Value = inv.InvoiceNo ?? "";
+                ws.Cell(row, col++).Value = inv.DisplayInvoiceNo ?? "";
                 ws.Cell(row, col++).Value = inv.FormattedDate ?? "";
                 ws.Cell(row, col++).Value = inv.BuyerName ?? "";
                 // Shows the tax ID when present and the national ID otherwise.

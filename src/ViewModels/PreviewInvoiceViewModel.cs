@@ -75,10 +75,11 @@ namespace taxpayer_terminal.ViewModels
                     {
                         var dbService = new DatabaseService();
 
-                        var historyWin = new RequestHistoryWindow(dbService.GetRequestHistory(requestId))
-                        {
-                            Owner = Application.Current.MainWindow
-                        };
+                        var historyWin = new RequestHistoryWindow(dbService.GetRequestHistory(requestId));
+                        // With no main window left (Login has closed), the new window becomes the
+                        // main window itself and can't be its own owner.
+                        if (Application.Current.MainWindow != historyWin)
+                            historyWin.Owner = Application.Current.MainWindow;
 
                         historyWin.ShowDialog();
                     }

@@ -217,7 +217,7 @@ namespace taxpayer_terminal.ViewModels
                 Services = new ObservableCollection<TelService>(data);
 
                 // Handle total count similarly if it's a heavy query
-                _totalRecords = await Task.Run(() => db.GetTotalCount(sellerId));
+                _totalRecords = await Task.Run(() => db.GetTotalCount(sellerId, SearchText));
             }
             finally
             {

@@ -52,6 +52,17 @@ namespace taxpayer_terminal.Tests
         }
 
         [Fact]
+        public void Product_count_applies_the_search_of_the_page()
+        {
+            var s = Db.NewSeller();
+            foreach (var name in new[] { "شاي أخضر", "شاي أحمر", "بن" })
+                Assert.True(_db.InsertProductWithPrices(new TelProduct { SERVICE_ID = Db.Food, PRODUCT_NAME = name, UNIT_ID = "1", SELLER_ID = s.Seller }, Prices(10, 1)));
+
+            Assert.Equal(2, _db.GetServicesPaged(s.Seller.ToString(), 1, 10, "شاي").Count);
+            Assert.Equal((2, 3), (_db.GetTotalCount(s.Seller.ToString(), "شاي"), _db.GetTotalCount(s.Seller.ToString())));
+        }
+
+        [Fact]
         public void Product_prices_must_match_the_sellers_currencies_and_have_two_decimals()
         {
             var s = Db.NewSeller();

@@ -180,6 +180,11 @@ namespace taxpayer_terminal.Tests
             Assert.Equal("OFFLINE|" + paper + "|1", Db.Text("SELECT status || '|' || invoice_ref || '|' || (SELECT count(*) FROM tel_invoice_detail d WHERE d.invoice_id = i.id) FROM tel_invoice i WHERE invoice_no = :p0", inv.INVOICENO));
             Assert.Equal(1, await _svc.check_invoice_offline(s.Seller.ToString(), "1", paper, DateTime.Today));
             Assert.Equal(0, await _svc.check_invoice_offline(Db.Seller.ToString(), "1", paper, DateTime.Today));
+
+            // The list shows the paper number; its row keeps the number that "التفاصيل" looks up.
+            Db.SignIn(s.Admin, s.Seller, "seller_admin");
+            var row = Assert.Single(_db.GetInvoicesPaginated("SALER_ID", s.Seller.ToString()).Invoices);
+            Assert.Equal((inv.INVOICENO, paper), (row.InvoiceNo, row.DisplayInvoiceNo));
         }
     }
 }

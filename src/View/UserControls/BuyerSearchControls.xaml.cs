@@ -327,6 +327,10 @@ namespace taxpayer_terminal.View.UserControls
         {
             clear_form();
             txtNewNAT_ID.IsEnabled = true;
+            txtNewNameAr.IsEnabled = true;
+            txtNewNameEn.IsEnabled = true;
+            txtPhone.IsEnabled = true;
+            txtAddress.IsEnabled = true;
             add_buyer.IsEnabled = false;
         }
 

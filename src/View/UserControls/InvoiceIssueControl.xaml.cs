@@ -450,8 +450,8 @@ namespace taxpayer_terminal.View.UserControls
                         _db.BuyerAdd(new_buyer);
                     }
                     // Recomputes every line from price, quantity, discount and rates. Lines that
-                    // differ by more than 0.01 in any amount are overwritten in place, and inv's
-                    // tax totals are replaced with the recomputed sums.
+                    // differ in any amount are overwritten in place, and inv's tax totals are
+                    // replaced with the recomputed sums.
                     inter_inv_itm = confirm_calculate(Services.SessionService.ServItem, Services.SessionService.item_ex_rate);
 
                     // The recomputed lines must match the session lines exactly, field by field,
@@ -1350,6 +1350,8 @@ namespace taxpayer_terminal.View.UserControls
                                 BuyerNatId.Text = rs.NAT_ID;
                                 Phone.Text = rs.PHONE;
                                 address.Text = rs.ADDRESS;
+                                // The save compares and updates the phone of this buyer.
+                                _db.srbuyer = rs;
 
                                 Buyertin.IsEnabled = false;
                                 BuyerNatId.IsEnabled = false;
@@ -1999,18 +2001,17 @@ namespace taxpayer_terminal.View.UserControls
                     TAX1PREAMOUNT = calculated_tax1
                 };
 
-                // A difference of exactly 0.01 counts as a match and leaves the original
-                // untouched. Check_inv_total then compares with exact equality, so that original
-                // no longer equals its copy.
+                // Any difference rewrites the original, so that Check_inv_total, which compares
+                // with exact equality, finds it equal to its copy.
                 if (!(
-                    Math.Abs(calculated_tax - itd.AMOUNT) > 0.01m ||
-                    Math.Abs(calculated_stamp - itd.TAX_AMOUNT) > 0.01m ||
-                    Math.Abs(amountAfterDiscount - itd.Totaldis) > 0.01m ||
-                    Math.Abs(calculated_bpt - itd.BPTAMOUNT) > 0.01m ||
-                    Math.Abs(calculated_ex_stamp - itd.STAMPAMOUNT) > 0.01m ||
-                    Math.Abs(calculated_fees - itd.FEESAMOUNT) > 0.01m ||
-                    Math.Abs(calculated_final - itd.FINALAMOUNT) > 0.01m ||
-                    Math.Abs(calculated_tax1 - itd.TAX1PREAMOUNT) > 0.01m
+                    Math.Abs(calculated_tax - itd.AMOUNT) > 0m ||
+                    Math.Abs(calculated_stamp - itd.TAX_AMOUNT) > 0m ||
+                    Math.Abs(amountAfterDiscount - itd.Totaldis) > 0m ||
+                    Math.Abs(calculated_bpt - itd.BPTAMOUNT) > 0m ||
+                    Math.Abs(calculated_ex_stamp - itd.STAMPAMOUNT) > 0m ||
+                    Math.Abs(calculated_fees - itd.FEESAMOUNT) > 0m ||
+                    Math.Abs(calculated_final - itd.FINALAMOUNT) > 0m ||
+                    Math.Abs(calculated_tax1 - itd.TAX1PREAMOUNT) > 0m
                     )) { }
                 else
                 {
@@ -2170,11 +2171,14 @@ namespace taxpayer_terminal.View.UserControls
                     Buyerarname.Text = selectedBuyer.BUYER_NAME;
                     Buyerenname.Text = selectedBuyer.BUYER_NAME_EN;
                     Phone.Text = selectedBuyer.PHONE;
+                    address.Text = selectedBuyer.ADDRESS;
                     Buyertin.IsEnabled = false;
                     update_phone.IsEnabled = true;
                     // Stores the picked buyer's phone as the baseline that ButSaveInv_Click
-                    // compares for buyer_sh 0.
+                    // compares for buyer_sh 0; the save then treats this buyer as the searched one.
                     orgPhone_tin = selectedBuyer.PHONE;
+                    buyer_sh = 0;
+                    _db.srbuyer = selectedBuyer;
                 }
             }
             else
@@ -2375,6 +2379,10 @@ namespace taxpayer_terminal.View.UserControls
             if (BuyerNatId != null) BuyerNatId.Text = string.Empty;
             if (Phone != null) Phone.Text = string.Empty;
             if (Note != null) Note.Text = string.Empty;
+            if (address != null) address.Text = string.Empty;
+            if (Buyertin != null) Buyertin.IsEnabled = true;
+            if (BuyerNatId != null) BuyerNatId.IsEnabled = true;
+            buyer_sh = 0;
 
             if (ActionsColumn != null) ActionsColumn.Visibility = Visibility.Visible; // Shows Update/Delete buttons
             if (ActionsColumn2 != null) ActionsColumn2.Visibility = Visibility.Visible;// Shows Update/Delete buttons

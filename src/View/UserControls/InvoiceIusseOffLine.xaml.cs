@@ -85,6 +85,27 @@ namespace taxpayer_terminal.View.UserControls
             SessionService.ServItem.CollectionChanged += InvoiceItems_CollectionChanged;
             CalculateInvoiceTotals();
             LoadPage();
+            this.DataContextChanged += InvoiceIusseOffLine_DataContextChanged;
+        }
+
+        /// <summary>
+        /// "فاتورة تكميلية" reuses this control for each new InvoiceComViewModel, so the form starts
+        /// again as a fresh invoice, unlocked after an earlier save.
+        /// </summary>
+        private void InvoiceIusseOffLine_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.NewValue is InvoiceComViewModel)
+            {
+                clear_form();
+                _ = NewInvoiceIusse();
+                address.Text = "";
+                buyer_sh = 0;
+                Buyertin.IsEnabled = true;
+                BuyerNatId.IsEnabled = true;
+                Bserach_name.Visibility = Visibility.Visible;
+                BtnClear.Visibility = Visibility.Hidden;
+                PrintInvs.Visibility = Visibility.Collapsed;
+            }
         }
         #endregion
 
@@ -296,9 +317,20 @@ namespace taxpayer_terminal.View.UserControls
                     {
                         update_phone.IsEnabled = false;
                         // An unknown national id opens a registration and search window pre-filled
-                        // with the id; this screen does not read a result back from it.
+                        // with the id; the buyer chosen there fills the form.
                         var setrWindow = new BuyerSearchWindow(BuyerNatId.Text);
-                        setrWindow.ShowDialog();
+                        var rs = setrWindow.ShowDialog() == true ? setrWindow.SelectedBuyer : null;
+                        if (rs != null)
+                        {
+                            Buyerarname.Text = rs.BUYER_NAME;
+                            Buyerenname.Text = rs.BUYER_NAME_EN;
+                            BuyerNatId.Text = rs.NAT_ID;
+                            Phone.Text = rs.PHONE;
+                            address.Text = rs.ADDRESS;
+                            _db.srbuyer = rs; // the save compares and updates this buyer's phone
+                            Buyertin.IsEnabled = false;
+                            BuyerNatId.IsEnabled = false;
+                        }
                     }
                 }
             }
@@ -796,9 +828,6 @@ namespace taxpayer_terminal.View.UserControls
                     }
                     else
                     {
-                        // As in ValidateInvoice, this resets isValid even when the type or number
-                        // checks above failed.
-                        isValid = true;
                         ValidationUIHandler.ClearHighlight(INVOICENO);
                     }
                 }
@@ -955,8 +984,8 @@ namespace taxpayer_terminal.View.UserControls
             {
                 return _db.check_invoice_offline(SessionService.SellerId, SessionService.InvoCreateTp, invNo, dateValue);
             });
-                    // A positive row count means the same seller, type, number and date already
-                    // exist.
+                    // A positive row count means this seller has already stored this paper
+                    // number.
                     if (invrow > 0) // Returns true if exists
                     {
 
@@ -966,8 +995,6 @@ namespace taxpayer_terminal.View.UserControls
                     }
                     else
                     {
-                        // This assignment overrides failures recorded earlier in this method.
-                        isValid = true;
                         ValidationUIHandler.ClearHighlight(INVOICENO);
                     }
                 }
@@ -1395,7 +1422,7 @@ namespace taxpayer_terminal.View.UserControls
 
         private async void Discount_LostFocus(object sender, RoutedEventArgs e)
         {
-            decimal dis = (Discount.Text == null) ? 0 : decimal.Parse(Discount.Text);
+            decimal dis = string.IsNullOrWhiteSpace(Discount.Text) ? 0 : decimal.Parse(Discount.Text);
             decimal total = decimal.Parse(Payamount.Text);
             Payamount_dis.Text = total.ToString("N2");
             Payamount_dis.Text = (total - dis).ToString("N2");
@@ -1769,7 +1796,7 @@ namespace taxpayer_terminal.View.UserControls
         /// <summary>
         /// Recomputes every line from its price, quantity, discount and rates, independently of the
         /// values the item dialog stored. It returns new InvoiceDetail copies and also writes the
-        /// recomputed figures back into an input item when any of them differs by more than 0.01.
+        /// recomputed figures back into an input item when any of them differs.
         /// It assigns the invoice-level tax totals to inv, so inv must already be built before this
         /// is called.
         /// </summary>
@@ -1850,18 +1877,17 @@ namespace taxpayer_terminal.View.UserControls
                     TAX1PREAMOUNT = tax1
                 };
 
-                // The empty branch is the "within tolerance" case. Each figure may differ from the
-                // stored one by up to 0.01 and the stored item is left as it is. A larger
-                // difference in any single figure overwrites all eight stored figures with the
-                // recomputed ones.
-                if (!(Math.Abs(amount - item.AMOUNT) > 0.01m ||
-                    Math.Abs(taxTotal - item.TAX_AMOUNT) > 0.01m ||
-                    Math.Abs(discount - item.Totaldis) > 0.01m ||
-                    Math.Abs(bpt - item.BPTAMOUNT) > 0.01m ||
-                    Math.Abs(stamp - item.STAMPAMOUNT) > 0.01m ||
-                    Math.Abs(fee - item.FEESAMOUNT) > 0.01m ||
-                    Math.Abs(final - item.FINALAMOUNT) > 0.01m ||
-                    Math.Abs(tax1 - item.TAX1PREAMOUNT) > 0.01m))
+                // The empty branch is the case where every figure equals the stored one. Any
+                // difference overwrites all eight stored figures with the recomputed ones, so that
+                // Check_inv_total, which compares with exact equality, finds them equal.
+                if (!(Math.Abs(amount - item.AMOUNT) > 0m ||
+                    Math.Abs(taxTotal - item.TAX_AMOUNT) > 0m ||
+                    Math.Abs(discount - item.Totaldis) > 0m ||
+                    Math.Abs(bpt - item.BPTAMOUNT) > 0m ||
+                    Math.Abs(stamp - item.STAMPAMOUNT) > 0m ||
+                    Math.Abs(fee - item.FEESAMOUNT) > 0m ||
+                    Math.Abs(final - item.FINALAMOUNT) > 0m ||
+                    Math.Abs(tax1 - item.TAX1PREAMOUNT) > 0m))
                 {
 
                 }
@@ -1995,6 +2021,10 @@ namespace taxpayer_terminal.View.UserControls
                     Buyerarname.Text = sr.BUYER_NAME;
                     Buyerenname.Text = sr.BUYER_NAME_EN;
                     Phone.Text = sr.PHONE;
+                    address.Text = sr.ADDRESS;
+                    // The save treats this buyer as the searched one.
+                    buyer_sh = 0;
+                    _db.srbuyer = sr;
                 }
                 // The phone button is enabled even when the dialog closed with true but returned
                 // no buyer.
