@@ -7,8 +7,7 @@ using Xunit;
 namespace taxpayer_terminal.Tests
 {
     /// <summary>Jobs 2 (lookup cache), 24 (products with prices per currency), 25 (units),
-    /// 28 (seller currencies). GetUnitPaged names MessageBox (a WPF type) and cannot run on Linux;
-    /// its count, GetUnitCount, is tested.</summary>
+    /// 28 (seller currencies). Units are listed through GetUnitCount, the count of GetUnitPaged.</summary>
     [Collection("Database")]
     public class DatabaseCatalogTests
     {
@@ -107,8 +106,8 @@ namespace taxpayer_terminal.Tests
         }
 
         /// <summary>Job 2: after login the seller's lookups are cached. The last step of
-        /// InitializeAsync (also under RefreshAsync) fills SessionService through InvoiceService methods that name WPF types
-        /// (ErrorToast, MessageBox) and cannot run on Linux; the four lists are loaded before it.</summary>
+        /// InitializeAsync (also under RefreshAsync) fills SessionService through InvoiceService, where a
+        /// toast would throw in the tests; the four lists are loaded before it.</summary>
         [Fact]
         public async Task Lookup_cache_loads_the_sellers_sale_points_categories_products_and_units()
         {
