@@ -108,7 +108,7 @@ public partial class DatabaseService
                         UNIT_NAME = reader.IsDBNull(8) ? string.Empty : reader.GetString(8),
                         PRICE = reader.IsDBNull(9) ? 0 : Convert.ToDecimal(reader.GetValue(9)),
                         DESCRIPTION = reader.IsDBNull(10) ? string.Empty : reader.GetString(10),
-                        STATUS = reader.IsDBNull(11) ? "Y" : reader.GetString(11),
+                        STATUS = reader.IsDBNull(12) ? "Y" : reader.GetString(12),
                     });
                 }
             }
