@@ -74,10 +74,11 @@ namespace taxpayer_terminal.Services
         public int GetStaffCount(string sellerId, string search = "")
         {
             string searchFilter = string.IsNullOrWhiteSpace(search) ? "" : 
-                " AND (UPPER(FULL_NAME) LIKE :pSearch OR UPPER(LOGIN_NAME) LIKE :pSearch OR UPPER(PHONE) LIKE :pSearch)";
+                " AND (UPPER(U.FULL_NAME) LIKE :pSearch OR UPPER(U.LOGIN_NAME) LIKE :pSearch OR UPPER(U.PHONE) LIKE :pSearch OR UPPER(R.ROLE_NAME_AR) LIKE :pSearch OR (CASE U.STATUS WHEN 'Y' THEN 'نشط' ELSE 'غير نشط' END) LIKE :pSearch OR UPPER(U.EMAIL) LIKE :pSearch)";
 
             string query = @"SELECT COUNT(*) FROM TEL_USER_INFO 
-                    WHERE SELLER_ID = :pSellerId " + searchFilter;
+                    U JOIN TEL_USER_ROLE R ON U.TEL_ROLE_ID = R.ID
+                    WHERE U.SELLER_ID = :pSellerId " + searchFilter;
 
             try
             {
@@ -189,11 +190,14 @@ namespace taxpayer_terminal.Services
                         cmd.Parameters.Add(outIdParam);
 
                         conn.Open();
+                        OracleTransaction trans = conn.BeginTransaction();
+                        cmd.Transaction = trans;
                         int rows = cmd.ExecuteNonQuery();
 
                         // 3. جلب المعرف (بدلاً من LAST_INSERT_ID)
                         int newUserId = int.Parse(outIdParam.Value.ToString());
-    SetUserPassword(newUserId, user.PASSWORD);
+    SetUserPassword(conn, trans, newUserId, user.PASSWORD);
+                        trans.Commit();
                         return rows > 0;
                     }
                 }
@@ -266,13 +270,16 @@ namespace taxpayer_terminal.Services
                         }
 
                         conn.Open();
+                        OracleTransaction trans = conn.BeginTransaction();
+                        cmd.Transaction = trans;
                         int rows = cmd.ExecuteNonQuery();
                         
                         // بعد الحفظ الناجح، قم بتشفير وحفظ هاش كلمة المرور الجديدة إن وجدت
                         if (!string.IsNullOrWhiteSpace(newPassword))
                         {
-                            SetUserPassword(user.ID, newPassword);
+                            SetUserPassword(conn, trans, user.ID, newPassword);
                         }
+                        trans.Commit();
                         
                         return rows > 0;
                     }
@@ -332,6 +339,18 @@ namespace taxpayer_terminal.Services
                 }
             }
         }
+        private void SetUserPassword(OracleConnection conn, OracleTransaction trans, int userId, string plainPassword)
+        {
+            using (OracleCommand cmd = new OracleCommand("set_user_password", conn))
+            {
+                cmd.Transaction = trans;
+                cmd.CommandType = CommandType.StoredProcedure;
+                cmd.Parameters.Add("p_user_id", OracleDbType.Int32).Value = userId;
+                cmd.Parameters.Add("p_password", OracleDbType.Varchar2).Value = plainPassword;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
         /// <summary>
         /// تغيير كلمة مرور إجباريًا + تسجيل حالة الاتصال
         /// </summary>
@@ -477,7 +496,7 @@ namespace taxpayer_terminal.Services
         public List<StaffUser> GetAllUsers(string sellerId)
         {
             List<StaffUser> list = new List<StaffUser>();
-            string sQuery = @"SELECT FULL_NAME,LOGIN_NAME,PHONE,EMAIL,T2.ROLE_NAME_AR,PASSWORD FROM TEL_USER_INFO T1
+            string sQuery = @"SELECT FULL_NAME,LOGIN_NAME,PHONE,EMAIL,T2.ROLE_NAME_AR FROM TEL_USER_INFO T1
                             JOIN TEL_USER_ROLE T2 ON T1.TEL_ROLE_ID = T2.ID
                     WHERE T1.SELLER_ID = :sellerId AND T1.STATUS = 'Y'
                     ORDER BY T1.ID DESC";
@@ -501,7 +520,6 @@ namespace taxpayer_terminal.Services
                                 PHONE = reader["PHONE"].ToString(),
                                 EMAIL = reader["EMAIL"].ToString(),
                                 ROLE_NAME_AR = reader["ROLE_NAME_AR"].ToString(),
-                                PASSWORD = reader["PASSWORD"].ToString(),
                             });
                         }
                         return list;
