@@ -342,10 +342,10 @@ namespace taxpayer_terminal.Services
                 ? ""
                 : " AND (UNIT_NAME LIKE :pSearch OR UPPER(UNIT_NAME_EN) LIKE :pSearch)";
 
-            // This count includes inactive units, whereas GetUnitPaged lists only STATUS = 'Y'.
-            // The two numbers can therefore differ.
+            // Like GetUnitPaged, this count includes only units with STATUS = 'Y'.
+            // The two numbers therefore match.
             string sql = $@"SELECT COUNT(*) FROM TEL_MEASURING_UNIT 
-            WHERE SELLER_ID = :pSellerId {searchClause}";
+            WHERE SELLER_ID = :pSellerId and STATUS = 'Y' {searchClause}";
            
             try
             {
