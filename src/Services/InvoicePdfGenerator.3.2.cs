@@ -151,7 +151,6 @@ namespace taxpayer_terminal.Services
 
                             // Row with buyer and seller
                             c.Item()
-                             .ExtendVertical()
                              .ShowEntire()
                              .AlignBottom()
                              .PaddingTop(15)
