@@ -419,7 +419,7 @@ namespace taxpayer_terminal.Services
                             // 🟢 الجدول
                             bool art1 = false;
                             bool art = false;
-                            bool art2 = order.OrderDetails.Any(d =>
+                            bool art2 = order.OrderDetails != null && order.OrderDetails.Any(d =>
                                   !string.IsNullOrEmpty(d.ItemZalderex) && d.ItemZalderex != "#");
 
                             if (art2 == true)
@@ -461,6 +461,11 @@ namespace taxpayer_terminal.Services
                                     if (art1 == true)
                                     {
                                         c.ConstantColumn(60);
+                                    }
+
+                                    if (order.PaymentStatusID != 3)
+                                    {
+                                        c.RelativeColumn();
                                     }
 
                                     c.ConstantColumn(50);  // Unit Price
@@ -531,15 +536,19 @@ namespace taxpayer_terminal.Services
                                         table.Cell().AlignRight().AlignMiddle().Text(instance.AmountDisplayFormatted(item.PromotionsValue.ToString(), true));
 
                                     }
-                                    // This extra amount cell is emitted only when TotalPrice is
-                                    // non-zero and PaymentStatusID is not 3, matching the header
-                                    // condition at 427.
+                                    // This extra amount cell is filled only when TotalPrice is
+                                    // non-zero; an empty cell keeps the column whenever
+                                    // PaymentStatusID is not 3, matching the header condition at 427.
                                     if (item.TotalPrice != 0)
                                     {
                                         if (order.PaymentStatusID != 3)
                                         {
                                             table.Cell().AlignRight().AlignMiddle().Text(instance.AmountDisplayFormatted(item.TotalPrice.ToString(), true));
                                         }
+                                    }
+                                    else if (order.PaymentStatusID != 3)
+                                    {
+                                        table.Cell();
                                     }
 
                                     table.Cell().AlignCenter().AlignMiddle().Text(others.UnitMapping(item.UnitName));
@@ -558,7 +567,12 @@ namespace taxpayer_terminal.Services
                                     // عرض الصورة بشكل واضح
                                     if (!string.IsNullOrEmpty(item.ItemImage))
                                     {
-                                        var bytes = Convert.FromBase64String(item.ItemImage.Replace("data:image/jpeg;base64,", ""));
+                                        byte[]? bytes = null;
+                                        try
+                                        {
+                                            bytes = Convert.FromBase64String(item.ItemImage.Replace("data:image/jpeg;base64,", ""));
+                                        }
+                                        catch (FormatException) { }
                                         if (bytes != null && bytes.Length > 0)
                                         {
                                             try
