@@ -182,7 +182,7 @@ public static partial class InvoicePdfGenerator
                         {
                             // A null result from ToWords prints as an empty cell instead of
                             // failing.
-                            r.RelativeItem().Padding(5).Background("#33EEEEEE").AlignRight().AlignMiddle().Text(ArabicNumberConverter.ToWords(first.TotalInvoice, first.CurrencyName.ToString(), first.SubUnitAr.ToString()) ?? "").Bold().FontSize(11);
+                            r.RelativeItem().Padding(5).Background("#33EEEEEE").AlignRight().AlignMiddle().Text(ArabicNumberConverter.ToWords(first.TotalInvoice, first.CurrencyName?.ToString() ?? "", first.SubUnitAr?.ToString() ?? "") ?? "").Bold().FontSize(11);
                             r.ConstantItem(150).Padding(5).Background("#D1D9E6").AlignRight().Text("إجمالي ( الضريبة و المبيعات بعد الخصم ) كتابة ").Bold();
                         });
                     }
