@@ -29,8 +29,8 @@ namespace taxpayer_terminal.Services
             QuestPDF.Settings.License = LicenseType.Community;
             QuestPDF.Settings.UseSystemFonts = true; // installed fonts: Calibri, then Arial for the Arabic letters Calibri lacks
             // Throws InvalidOperationException when orders is empty, so callers must pass at least
-            // one order. The first order only supplies the QR link; every other field on a page
-            // comes from the loop variable for that page.
+            // one order. The QR link and every other field on a page come from the loop variable
+            // for that page.
             var first = orders.First();
 
             // 2. تحويل الصورة
@@ -51,12 +51,6 @@ namespace taxpayer_terminal.Services
             }
             catch { /* تجاهل الخطأ */ }
 
-            // 3. إعداد QR Code
-            string qrUrl = $"https://portal.example/ords/r/app/b2b/verify_move?P416_ORDER_ID={first.OrderId}";
-            // Built once from the first order, before the page loop, so every page embeds these
-            // same bytes. When encoding fails this is null, and the pages then carry no QR at all.
-            byte[]? qrCodeImage = GenerateQrCodeImage(qrUrl);
-
             // 4. التصميم
             var document = Document.Create(container =>
             {
@@ -64,6 +58,11 @@ namespace taxpayer_terminal.Services
                 // header, watermark and data.
                 foreach (var order in orders)
                 {
+                    // 3. إعداد QR Code
+                    string qrUrl = $"https://portal.example/ords/r/app/b2b/verify_move?P416_ORDER_ID={order.OrderId}";
+                    // Built for this page's order. When encoding fails this is null, and the page
+                    // then carries no QR at all.
+                    byte[]? qrCodeImage = GenerateQrCodeImage(qrUrl);
                     container.Page(page =>
                     {
                         // A4 is 595 × 842 points. With a 20-point margin on every side the content
