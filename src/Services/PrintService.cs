@@ -176,11 +176,14 @@ namespace taxpayer_terminal.Services
                 Foreground = Brushes.DarkBlue
             };
 
+            string defaultprinter = null;
+            try
+            {
             PrintServer server = new LocalPrintServer();
 
             var queues = server.GetPrintQueues();
 
-            var defaultprinter = new System.Drawing.Printing.PrinterSettings().PrinterName;
+            defaultprinter = new System.Drawing.Printing.PrinterSettings().PrinterName;
 
             foreach (PrintQueue queue in queues)
             {
@@ -195,6 +198,10 @@ namespace taxpayer_terminal.Services
                     continue;
 
                 printerCombo.Items.Add(queue.Name);
+            }
+            }
+            catch
+            {
             }
 
             // With no printers, a placeholder text becomes the selection; the print button then
@@ -442,10 +449,10 @@ namespace taxpayer_terminal.Services
                             {
                                 SuccessToast.Show(
                                 "تم إرسال النسخة الى الطابعة بنجاح");
-                                previewWindow.Close();
                             });
                         }
                     }
+                    previewWindow.Close();
                 }
                 catch (Exception)
                 {
