@@ -153,6 +153,7 @@ namespace taxpayer_terminal.View
                 {
 
                     SuccessToast.Show("تم الحفظ بنجاح");
+                    LoadingOverlay.Visibility = Visibility.Collapsed;
                     this.DialogResult = true;
                     Close();
                 }
@@ -229,8 +230,7 @@ namespace taxpayer_terminal.View
             return valid;
         }
         /// <summary>
-        /// Unlike Save and Delete, this neither disables the window nor catches exceptions. An
-        /// exception thrown here goes out of the async void handler.
+        /// Unlike Save and Delete, this does not disable the window.
         /// </summary>
         async void BtnUpdate_Click(object sender, RoutedEventArgs e)
         {
@@ -249,6 +249,7 @@ namespace taxpayer_terminal.View
                 // as a non-negative decimal.
                 _existingProduct.PRICE = decimal.Parse(TxtPrice.Text);
                 _existingProduct.SERVICE_ID = Convert.ToInt32(TxtCategory.SelectedValue);
+                _existingProduct.CAT_TYPE = Convert.ToInt32(TxtMainCategory.SelectedValue);
                 _existingProduct.UNIT_ID = ComboUnit.SelectedValue.ToString();
                 _existingProduct.SPECIFICATION = TxtSpecification.Text;
                 _existingProduct.DESCRIPTION = TxtDescription.Text;
@@ -263,9 +264,14 @@ namespace taxpayer_terminal.View
                 if (success)
                 {
                     SuccessToast.Show("تم التعديل بنجاح");
+                    LoadingOverlay.Visibility = Visibility.Collapsed;
                     this.DialogResult = true;
                     Close();
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -286,6 +292,7 @@ namespace taxpayer_terminal.View
                     if (await Task.Run(() => db.DeleteProduct(_existingProduct.ID)))
                     {
                         SuccessToast.Show("تم الحذف بنجاح");
+                        LoadingOverlay.Visibility = Visibility.Collapsed;
                         this.DialogResult = true;
                         Close();
                     }
