@@ -118,7 +118,16 @@ namespace taxpayer_terminal.View
     {
         int? productId = _existingProduct?.ID;
         // The database call runs off the UI thread. productId is null in add mode.
-        var data = await Task.Run(() => _db.GetProductPriceInputs(_sellerId, productId));
+        List<ProductPriceInput> data;
+        try
+        {
+            data = await Task.Run(() => _db.GetProductPriceInputs(_sellerId, productId));
+        }
+        catch (Exception ex)
+        {
+            ErrorToast.Show(ex.Message);
+            return;
+        }
 
         _priceRows = data;
         // The source is cleared before reassigning so the ItemsControl rebuilds its rows. List<T>
