@@ -50,10 +50,12 @@ public partial class ChangePasswordWindow : Window
         // تنفيذ التغيير في السيرفر
         if (db.ForceSetUserPassword(UserSession.UserId, TxtNewPassword.Password))
         {
+            ((UIElement)sender).IsEnabled = false;
             SuccessToast.Show("تم تغيير كلمة المرور بنجاح");
             // The 2-second pause gives the success toast time to show before the dialog closes.
             await Task.Delay(2000);
-            this.DialogResult = true;
+            if (IsVisible)
+                this.DialogResult = true;
         }
         else
         {
