@@ -20,6 +20,7 @@ namespace taxpayer_terminal.View
         {
             InitializeComponent();
             StartCountdown();
+            Closed += (s, e) => _autoLogoutTimer?.Stop();
         }
 
         private void StartCountdown()
