@@ -167,6 +167,9 @@ namespace taxpayer_terminal.View
                         TxtTotalAmountDis.Text = SelectedItem.Totaldis.ToString("N2");
 
                         TxtTaxAmount.Text = SelectedItem.TAX_AMOUNT.ToString("N2");
+                        _db.GetSerId(SelectedItem.SERVICEID);
+                        ex_rates = _db.GetExtraRate(_db.sub_id);
+                        have_extra = ex_rates != null && ex_rates.Count > 0;
                         calculate_ExtraRate(_db.sub_id);
                         TxtTaxDisv.IsEnabled = true;
 
@@ -412,10 +415,12 @@ namespace taxpayer_terminal.View
                                 // that line's price when it is not zero.
                                 decimal total2 = Math.Round(qu * existing.Price, 2, MidpointRounding.AwayFromZero);
                                 existing.AMOUNT += total2;
-                                // The percentages are summed: adding twice at 10% stores 20 as
-                                // DIS_PERCENT. Each discount amount, however, was computed on its
-                                // own part only.
-                                existing.DIS_PERCENT += taxdiscountvalue;
+                                // Value discounts are summed. For a percentage, DIS_PERCENT is
+                                // set from the merged discount and amount further below.
+                                if (diS_TYPE != 1)
+                                {
+                                    existing.DIS_PERCENT += taxdiscountvalue;
+                                }
                                 existing.DIS_TYPE = diS_TYPE;
                                 existing.DIS_TYPES = diS_TYPE == 1 ? "نسبة" : "قيمة";
                                 decimal td_val1;
@@ -431,6 +436,10 @@ namespace taxpayer_terminal.View
                                 }
 
                                 existing.DisCount += td_val1;
+                                if (diS_TYPE == 1 && existing.AMOUNT != 0)
+                                {
+                                    existing.DIS_PERCENT = Math.Round(existing.DisCount * 100 / existing.AMOUNT, 2, MidpointRounding.AwayFromZero);
+                                }
                                 decimal amtd1 = total2 - td_val1;
                                 existing.Totaldis += amtd1;
                                 decimal tax1_val = Math.Round(amtd1 * item_rate / 100, 2, MidpointRounding.AwayFromZero);
@@ -1999,7 +2008,7 @@ namespace taxpayer_terminal.View
             decimal qu = Math.Round(decimal.Parse(TxtQuty.Text), 2, MidpointRounding.AwayFromZero);
             decimal price = Math.Round(decimal.Parse(TxtPrice.Text), 2, MidpointRounding.AwayFromZero);
             decimal total = Math.Round((price * qu), 2, MidpointRounding.AwayFromZero);
-            decimal taxdiscountvalue = Math.Round(decimal.Parse(TxtTaxDisv.Text), 2, MidpointRounding.AwayFromZero);
+            decimal taxdiscountvalue = string.IsNullOrWhiteSpace(TxtTaxDisv.Text) ? 0 : Math.Round(decimal.Parse(TxtTaxDisv.Text), 2, MidpointRounding.AwayFromZero);
             decimal taxdiscount = TxtTaxDis.Text == string.Empty ? 0 : Math.Round(decimal.Parse(TxtTaxDis.Text), 2, MidpointRounding.AwayFromZero);
 
             if (RbDiscountPercent.IsChecked == true)
@@ -2023,9 +2032,9 @@ namespace taxpayer_terminal.View
             // ========== EXISTING ITEM (check for update) ==========
             InvoiceDetail existing = SessionService.ServItem.FirstOrDefault(x => x.SERVICEID == serid && x.ProdId == pid);
 
-            // The existing invoice line's amount, tax and net total are changed here straight
-            // away, before the next save is confirmed.
-            if (existing != null)
+            // When that line is being edited, its amount, tax and net total are changed here
+            // straight away, before the next save is confirmed.
+            if (existing != null && isupdate)
             {
                 existing.AMOUNT = total;
                 existing.TAX_AMOUNT = tax_amount;
