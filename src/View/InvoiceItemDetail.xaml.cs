@@ -445,10 +445,10 @@ namespace taxpayer_terminal.View
                                 existingItem.Quantity += quanty;
                                 decimal inctot = Math.Round(quanty * existingItem.Price, 2, MidpointRounding.AwayFromZero);
                                 existingItem.AMOUNT += inctot;
-                                // The discount percentage is summed, not replaced. Two merges at
-                                // 10 % leave 20 on the row, while each merge's discount money was
-                                // worked out at 10 % of its own increment.
-                                existingItem.DIS_PERCENT += dissubval;
+                                // A discount percentage is replaced, not summed, so the row keeps
+                                // the rate each merge's discount money was worked out at. A value
+                                // discount is summed.
+                                existingItem.DIS_PERCENT = DIS_TYPE == 1 ? dissubval : existingItem.DIS_PERCENT + dissubval;
                                 existingItem.DIS_TYPE = DIS_TYPE;
                                 // The discount type of the newest entry overwrites the row's type.
                                 // myComboBoxPro_SelectionChanged locks the radio buttons to the
@@ -1939,9 +1939,8 @@ namespace taxpayer_terminal.View
             decimal quta = Math.Round(Decimal.Parse(TxtQuty.Text), 2, MidpointRounding.AwayFromZero);
             decimal priz = Math.Round(Decimal.Parse(TxtPrice.Text), 2, MidpointRounding.AwayFromZero);
             decimal tot = Math.Round( priz * quta, 2, MidpointRounding.AwayFromZero);
-            // The discount input is parsed without a guard. An empty box throws out of this
-            // handler.
-            decimal dispercen = Math.Round(Decimal.Parse(TxtTaxDisv.Text), 2, MidpointRounding.AwayFromZero);
+            // An empty discount input counts as 0.
+            decimal dispercen = string.IsNullOrWhiteSpace(TxtTaxDisv.Text) ? 0 : Math.Round(Decimal.Parse(TxtTaxDisv.Text), 2, MidpointRounding.AwayFromZero);
             decimal r_distot = TxtTaxDis.Text == string.Empty ? 0 : Math.Round(Decimal.Parse(TxtTaxDis.Text), 2, MidpointRounding.AwayFromZero);
 
     
@@ -1970,10 +1969,10 @@ namespace taxpayer_terminal.View
             recalc.Visibility = Visibility.Collapsed;
 
                      
-            // An existing row gets only amount, tax and after-discount total rewritten. Quantity,
-            // discount and levies on it stay as they were.
+            // In edit mode an existing row gets only amount, tax and after-discount total
+            // rewritten. Quantity, discount and levies on it stay as they were.
             var existingItem = SessionService.ServItem.FirstOrDefault(x => x.SERVICEID == serid && x.ProdId == pid);
-            if (existingItem != null)
+            if (existingItem != null && isupdate)
             {
                 existingItem.AMOUNT = tot;
                 existingItem.TAX_AMOUNT = taxtot;
