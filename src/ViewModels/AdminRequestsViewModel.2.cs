@@ -40,8 +40,9 @@ namespace taxpayer_terminal.ViewModels
             {
                 _searchText = value;
                 OnPropertyChanged(nameof(SearchText));
-                // Each keystroke refilters, but the page is not reset, so a search can land on a
-                // page past the end and show nothing.
+                // Each keystroke returns to the first page and refilters.
+                _currentPage = 1;
+                OnPropertyChanged(nameof(CurrentPage));
                 ApplyFilter();
             }
         }
@@ -94,8 +95,9 @@ namespace taxpayer_terminal.ViewModels
                     if (param is AdminRequest selected_request){
                         var _db = new DatabaseService();
                         var _solvedTelInvoice = await Task.Run(() => _db.GetInvoices(selected_request.INVOICE_ID));
-                        // Sends the first invoice returned; an empty result throws here.
-                        SimpleMessenger.Send(_solvedTelInvoice[0]);
+                        // Sends the first invoice returned; an empty result sends nothing.
+                        if (_solvedTelInvoice.Any())
+                            SimpleMessenger.Send(_solvedTelInvoice[0]);
                     }
 
                 });
