@@ -30,6 +30,7 @@ namespace taxpayer_terminal.ViewModels
         private int _totalRecords;
         private bool _isBusy;
         private string _searchText;
+        private int _loadVersion;
         private MovementOrderQuota _quota = new MovementOrderQuota();
 
         public MovementOrderQuota Quota
@@ -127,6 +128,7 @@ namespace taxpayer_terminal.ViewModels
                     // Writes the field directly so resetting the page does not trigger a second
                     // load.
                     _currentPage = 1;
+                    OnPropertyChanged(nameof(CurrentPage));
                     LoadOrders();
                 }
             }
@@ -145,12 +147,16 @@ namespace taxpayer_terminal.ViewModels
         public async Task LoadOrders()
         {
             var db = new DatabaseService();
+            var version = ++_loadVersion;
             IsBusy = true;
             try
             {
-                _totalRecords = await Task.Run(() => db.GetOrdersCount(UserSession.SellerId, SearchText));
-                Quota = await Task.Run(() => db.GetMovementOrderQuota(_sellerId));
+                var total = await Task.Run(() => db.GetOrdersCount(UserSession.SellerId, SearchText));
+                var quota = await Task.Run(() => db.GetMovementOrderQuota(_sellerId));
                 var orders = await Task.Run(() => db.GetPagedMovementOrders(_sellerId, CurrentPage, _pageSize, SearchText));
+                if (version != _loadVersion) return;
+                _totalRecords = total;
+                Quota = quota;
                 Orders.Clear();
 
                 foreach (var item in orders) Orders.Add(item);
@@ -158,7 +164,7 @@ namespace taxpayer_terminal.ViewModels
                 await DataCacheService.Instance.InitializeAsync();
             }
             catch (Exception ex) { MessageBox.Show("خطأ في تحميل البيانات: " + ex.Message); }
-            finally { IsBusy = false; }
+            finally { if (version == _loadVersion) IsBusy = false; }
         }
         private async void ExecuteExportExcel(object parameter)
         {
