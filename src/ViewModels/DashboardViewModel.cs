@@ -439,6 +439,7 @@ namespace taxpayer_terminal.ViewModels
                             {
                                 return $"{((SalesPoint)point.Instance).RealAmount:N0} ج.س";
                             };
+                            OnPropertyChanged(nameof(LogTooltipFormatter));
                         });
                     }
                 }
