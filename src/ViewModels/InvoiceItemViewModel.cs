@@ -59,9 +59,9 @@ namespace taxpayer_terminal.ViewModels
             set
             {
                 _quantity = value;
-                // Announces TotalAMOUNT too, so bindings reread it whenever the quantity changes.
+                // Announces TotalAMOUNTs too, so bindings reread it whenever the quantity changes.
                 OnPropertyChanged(nameof(Quantity));
-                OnPropertyChanged(nameof(TotalAMOUNT));
+                OnPropertyChanged(nameof(TotalAMOUNTs));
             }
         }
 
@@ -72,6 +72,7 @@ namespace taxpayer_terminal.ViewModels
             {
                 _unitPrice = value;
                 OnPropertyChanged(nameof(Price));
+                OnPropertyChanged(nameof(TotalAMOUNTs));
             }
         }
 
