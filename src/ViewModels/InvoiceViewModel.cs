@@ -1150,7 +1150,13 @@ public class InvoiceViewModel : INotifyPropertyChanged
 
             // This call is not awaited, so construction finishes before the items and totals have
             // loaded.
-            PopulateFormFromExisting(existingInvoice);
+            PopulateFormFromExisting(existingInvoice).ContinueWith(t => Application.Current.Dispatcher.Invoke(() =>
+            {
+                IsReadOnly = true;
+                IsEntryEnabled = false;
+                IsEntryEnableds = false;
+                MessageBox.Show("حدث خطأ غير متوقع: " + t.Exception!.GetBaseException().Message);
+            }), TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 
