@@ -306,10 +306,12 @@ namespace taxpayer_terminal.ViewModels
                 if (await _db.UpdateMovementOrderAsync(order))
                 {
                     SuccessToast.Show("تم التحديث بنجاح");
+                    // Returns to the order list only when the update succeeds.
+                    SimpleMessenger.Send("NavigateToAllOrders");
                 }
-                // Returns to the order list even when the update reports false.
-                SimpleMessenger.Send("NavigateToAllOrders");
+                else ErrorToast.Show("فشل التحديث");
             }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
             finally { IsBusy = false; }
         }
 
@@ -322,6 +324,7 @@ namespace taxpayer_terminal.ViewModels
                 if (await _db.DeleteMovementOrderAsync(OrderId))
                     SimpleMessenger.Send("NavigateToAllOrders");
             }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
             finally { IsBusy = false; }
         }
 
