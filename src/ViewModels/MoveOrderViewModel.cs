@@ -315,6 +315,7 @@ namespace taxpayer_terminal.ViewModels
 
                 // A null status is treated as issued.
                 Status = order.Status ?? "ISSUED";
+                CurrentOrderStatus = Status;
 
                 PrintCopy = order.PrintCopy;
 
