@@ -81,8 +81,8 @@ namespace taxpayer_terminal.ViewModels
         private bool ValidateForeignCurrencySelection()
         {
             List<string> errorMessage = new();
-            bool hasForeignCurrencySelected = _allCurrencies.Any(x =>
-            x.IsAssigned && !x.Currency.IsLocal);
+            bool hasForeignCurrencySelected = _allCurrencies?.Any(x =>
+            x.IsAssigned && !x.Currency.IsLocal) == true;
 
             if (!hasForeignCurrencySelected)
             {
