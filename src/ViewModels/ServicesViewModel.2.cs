@@ -35,6 +35,7 @@ namespace taxpayer_terminal.ViewModels
         private int _pageSize = 10; // عدد السجلات في الصفحة الواحدة
         private int _totalRecords;
         private bool _isBusy;
+        private int _loadVersion;
         public bool IsBusy
         {
             get => _isBusy;
@@ -198,6 +199,7 @@ namespace taxpayer_terminal.ViewModels
         /// </summary>
         private async void LoadData(string sellerId)
         {
+            int version = ++_loadVersion;
             IsBusy = true;
             try
             {
@@ -209,18 +211,22 @@ namespace taxpayer_terminal.ViewModels
                     return db.GetServicesPaged(sellerId, CurrentPage, _pageSize, SearchText);
                 });
 
+                if (version != _loadVersion) return;
                 this.Services = new ObservableCollection<TelService>(services);
 
                 // The total count is filtered only by seller, not by the search text, so the
                 // paging limit counts all of the seller's rows.
-                _totalRecords = await Task.Run(() =>
+                var total = await Task.Run(() =>
                 {
                     return db.GetTotalCount(sellerId);
                 });
+                if (version != _loadVersion) return;
+                _totalRecords = total;
             }
             finally
             {
-                IsBusy = false;
+                if (version == _loadVersion)
+                    IsBusy = false;
             }
 
 
