@@ -250,8 +250,8 @@ foreach (var item in items)
                     r.RelativeItem().Padding(5).Background("#33EEEEEE").AlignRight().AlignMiddle()
                      .Text(ArabicNumberConverter.ToWords(
                          first.TotalInvoice,
-                         first.CurrencyName.ToString(),
-                         first.SubUnitAr.ToString()) ?? "")
+                         first.CurrencyName?.ToString() ?? "",
+                         first.SubUnitAr?.ToString() ?? "") ?? "")
                      .FontSize(11).Bold();
 
                     r.ConstantItem(150).Padding(5).Background("#D1D9E6").AlignRight()

@@ -219,7 +219,7 @@ public static class InvoicePdfGenerator
                             r.RelativeItem(1).Padding(5).Background("#33EEEEEE")
                              .AlignRight()
                              .AlignMiddle()
-                                  .Text(ArabicNumberConverter.ToWords(first.TotalInvoice, first.CurrencyName.ToString(), first.SubUnitAr.ToString()) ?? "")
+                                  .Text(ArabicNumberConverter.ToWords(first.TotalInvoice, first.CurrencyName?.ToString() ?? "", first.SubUnitAr?.ToString() ?? "") ?? "")
                                   .Bold()
                                   .FontSize(11);
 

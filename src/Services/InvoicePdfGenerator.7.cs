@@ -85,7 +85,7 @@ namespace taxpayer_terminal.Services
                         {
                             // The ?? "" keeps the Text call from receiving null when the converter
                             // returns none.
-                            r.RelativeItem().Padding(5).Background("#33EEEEEE").AlignRight().AlignMiddle().Text(ArabicNumberConverter.ToWords(first.TotalInvoice, first.CurrencyName.ToString(), first.SubUnitAr.ToString()) ?? "").Bold().FontSize(11);
+                            r.RelativeItem().Padding(5).Background("#33EEEEEE").AlignRight().AlignMiddle().Text(ArabicNumberConverter.ToWords(first.TotalInvoice, first.CurrencyName?.ToString() ?? "", first.SubUnitAr?.ToString() ?? "") ?? "").Bold().FontSize(11);
                             r.ConstantItem(150).Padding(5).Background("#D1D9E6").AlignRight().Text("إجمالي ( الضريبة و المبيعات بعد الخصم ) كتابة ").Bold();
                         });
 
