@@ -72,8 +72,9 @@ namespace taxpayer_terminal.ViewModels
                     var _db = new DatabaseService();
                     var invoice = await Task.Run(() => _db.GetInvoices(selected_request.INVOICE_ID));
                     // Sends the first invoice returned for the request's INVOICE_ID to the
-                    // messenger's listeners.
-                    SimpleMessenger.Send(invoice.ToList()[0]);
+                    // messenger's listeners; an empty result sends nothing.
+                    if (invoice.Any())
+                        SimpleMessenger.Send(invoice.ToList()[0]);
                 }
             });
 
