@@ -113,7 +113,7 @@ namespace taxpayer_terminal.ViewModels
             
             // A local currency on its own does not satisfy the rule. With USD assigned and only
             // local otherwise, the check passes; with only local, it fails.
-            var hasForeign = _allCurrencies.Any(x => x.IsAssigned && !x.Currency.IsLocal);
+            var hasForeign = _allCurrencies?.Any(x => x.IsAssigned && !x.Currency.IsLocal) == true;
             if (!hasForeign)
             {
                 errors.Add("يجب اختيار عملة أجنبية واحدة على الأقل.");
