@@ -57,6 +57,7 @@ namespace taxpayer_terminal.ViewModels
             }
         }
         private string _searchText;
+        private int _loadVersion;
         public string SearchText
         {
             get => _searchText;
@@ -69,6 +70,7 @@ namespace taxpayer_terminal.ViewModels
                     // Sets the field rather than the property, so the page resets without a second
                     // load; the load below covers both.
                     _currentPage = 1; // RESET TO PAGE 1 on search
+                    OnPropertyChanged(nameof(CurrentPage));
                     LoadOrders();
                 }
             }
@@ -118,15 +120,18 @@ namespace taxpayer_terminal.ViewModels
         public async Task LoadOrders()
         {
             var _db = new DatabaseService();
+            var version = ++_loadVersion;
             IsBusy = true;
             try
             {
                 // جلب إجمالي السجلات اولاً للباجينيشن
-                _totalRecords = await Task.Run(() => _db.GetOrdersCount(UserSession.SellerId, SearchText));
+                var total = await Task.Run(() => _db.GetOrdersCount(UserSession.SellerId, SearchText));
 
                 // جلب صفحة البيانات
                 var data = await Task.Run(() => _db.GetPagedMovementOrders(_sellerId, CurrentPage, _pageSize, SearchText));
 
+                if (version != _loadVersion) return;
+                _totalRecords = total;
                 Orders.Clear();
                 foreach (var item in data) Orders.Add(item);
                 // The cache is initialised after each load, inside the same try, so a cache
@@ -137,7 +142,7 @@ namespace taxpayer_terminal.ViewModels
             {
                 MessageBox.Show("خطأ في تحميل البيانات: " + ex.Message);
             }
-            finally { IsBusy = false; }
+            finally { if (version == _loadVersion) IsBusy = false; }
         }
         /// <summary>
         /// Exports every order for the seller, not just the current page or search result.

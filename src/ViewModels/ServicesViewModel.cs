@@ -29,6 +29,7 @@ namespace taxpayer_terminal.ViewModels
         string _searchText;
         private ICollectionView _servicesView;
         int _totalRecords;
+        int _loadVersion;
 
         public bool IsBusy
         {
@@ -205,6 +206,7 @@ namespace taxpayer_terminal.ViewModels
         /// </summary>
         private async void LoadData(string sellerId)
         {
+            int version = ++_loadVersion;
             IsBusy = true; // Show loader
             try
             {
@@ -213,15 +215,17 @@ namespace taxpayer_terminal.ViewModels
                 // The page number, page size and search text all go to the query, so paging is
                 // done in the database.
                 var data = await Task.Run(() => db.GetServicesPaged(sellerId, CurrentPage, _pageSize, SearchText));
-             
+                if (version != _loadVersion) return;
                 Services = new ObservableCollection<TelService>(data);
 
                 // Handle total count similarly if it's a heavy query
-                _totalRecords = await Task.Run(() => db.GetTotalCount(sellerId, SearchText));
+                var total = await Task.Run(() => db.GetTotalCount(sellerId, SearchText));
+                if (version != _loadVersion) return;
+                _totalRecords = total;
             }
             finally
             {
-                IsBusy = false; // Hide loader
+                if (version == _loadVersion) IsBusy = false; // Hide loader
             }
         }
         public event PropertyChangedEventHandler PropertyChanged;

@@ -28,6 +28,7 @@ namespace taxpayer_terminal.ViewModels
         private int _currentPage = 1;
         private int _pageSize = 10;
         private int _totalRecords;
+        private int _loadVersion;
         private bool _isBusy;
 
         private string _searchText = "";
@@ -216,22 +217,25 @@ namespace taxpayer_terminal.ViewModels
 
         /// <summary>
         /// Fire-and-forget reload: count first, then the page, both off the UI thread. Overlapping
-        /// calls are not cancelled, so the last one to finish sets Users.
+        /// calls are not cancelled, but only the latest one sets Users.
         /// </summary>
         private async void LoadData()
         {
             var db = new DatabaseService();
+            var version = ++_loadVersion;
             IsBusy = true;
             try
             {
                 // The count uses the same search text as the page query, so the paging limits
                 // match the filtered result.
-                _totalRecords = await Task.Run(() => db.GetStaffCount(_currentSellerId, SearchText));
+                var total = await Task.Run(() => db.GetStaffCount(_currentSellerId, SearchText));
                 var data = await Task.Run(() => db.GetStaffPaged(_currentSellerId, _currentPage, _pageSize, SearchText));
+                if (version != _loadVersion) return;
+                _totalRecords = total;
                 Users = new ObservableCollection<StaffUser>(data);
             }
             catch (Exception ex) { MessageBox.Show("خطأ أثناء تحميل البيانات: " + ex.Message); }
-            finally { IsBusy = false; }
+            finally { if (version == _loadVersion) IsBusy = false; }
         }
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string name = null)

@@ -28,6 +28,7 @@ namespace taxpayer_terminal.ViewModels
         private int _currentPage = 1;
         private int _pageSize = 10;
         private int _totalRecords;
+        private int _loadVersion;
         private string _searchText = "";
         private bool _isBusy;
 
@@ -192,15 +193,18 @@ namespace taxpayer_terminal.ViewModels
         private async void LoadData()
         {
             var db = new DatabaseService();
+            var version = ++_loadVersion;
             IsBusy = true;
             try
             {
-                _totalRecords = await Task.Run(() => db.GetUnitCount(_currentSellerId, SearchText));
+                var total = await Task.Run(() => db.GetUnitCount(_currentSellerId, SearchText));
                 var data = await Task.Run(() => db.GetUnitPaged(_currentSellerId, _currentPage, _pageSize, SearchText));
+                if (version != _loadVersion) return;
+                _totalRecords = total;
                 DataModel = new ObservableCollection<UnitItem>(data);
             }
             catch (Exception ex) { MessageBox.Show("خطأ أثناء تحميل البيانات: " + ex.Message); }
-            finally { IsBusy = false; }
+            finally { if (version == _loadVersion) IsBusy = false; }
         }
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string name = null)
