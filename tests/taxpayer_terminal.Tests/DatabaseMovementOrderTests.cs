@@ -1,5 +1,7 @@
+using taxpayer_terminal.Helpers.taxpayer_terminal.Helpers;
 using taxpayer_terminal.Models;
 using taxpayer_terminal.Services;
+using taxpayer_terminal.ViewModels;
 using Xunit;
 
 namespace taxpayer_terminal.Tests
@@ -103,6 +105,13 @@ namespace taxpayer_terminal.Tests
             Assert.True(await _db.CancelMovementOrderAsync(id, s.Seller));
             Assert.False(await _db.CancelMovementOrderAsync(id, s.Seller));
             Assert.Equal("CANCELLED", Db.Text("SELECT status FROM tel_movement_order WHERE id = :p0", id));
+
+            // A cancelled order that was never printed opens without its print button.
+            int unprinted = _db.SaveFullMovementOrder(Order(s, "333")).OrderId;
+            Assert.True(await _db.CancelMovementOrderAsync(unprinted, s.Seller));
+            var opened = new MoveOrderViewModel(UserSession.CurrentUser, _db.GetPagedMovementOrders(s.Seller, 1, 10, "333").Single());
+            for (int wait = 0; wait < 500 && (opened.OrderLines.Count < 2 || opened.IsBusy); wait++) await Task.Delay(10);
+            Assert.Equal((2, "CANCELLED", false), (opened.OrderLines.Count, opened.CurrentOrderStatus, opened.IsPrintButtonVisible));
         }
     }
 }
