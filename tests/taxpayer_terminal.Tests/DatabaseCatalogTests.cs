@@ -6,8 +6,8 @@ using Xunit;
 
 namespace taxpayer_terminal.Tests
 {
-    /// <summary>Jobs 2 (lookup cache), 24 (products with prices per currency), 25 (units),
-    /// 28 (seller currencies). Units are listed through GetUnitCount, the count of GetUnitPaged.</summary>
+    /// <summary>The lookup cache, products with prices per currency, units and the seller's
+    /// currencies. Units are listed through GetUnitCount, the count of GetUnitPaged.</summary>
     [Collection("Database")]
     public class DatabaseCatalogTests
     {
@@ -105,7 +105,7 @@ namespace taxpayer_terminal.Tests
             Assert.Equal(new[] { "SDG", "EUR" }, saved.Where(i => i.IsAssigned).Select(i => i.Currency.CurrencyCode));
         }
 
-        /// <summary>Job 2: after login the seller's lookups are cached. The last step of
+        /// <summary>After login the seller's lookups are cached. The last step of
         /// InitializeAsync (also under RefreshAsync) fills SessionService through InvoiceService, where a
         /// toast would throw in the tests; the four lists are loaded before it.</summary>
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace taxpayer_terminal.Tests
 {
-    /// <summary>Jobs 8-10: the invoice list with its filters, paging and currency totals, and the
+    /// <summary>The invoice list with its filters, paging and currency totals, and the
     /// two dashboards.</summary>
     [Collection("Database")]
     public class DatabaseHomeTests

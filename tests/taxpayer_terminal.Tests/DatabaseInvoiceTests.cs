@@ -6,7 +6,7 @@ using Xunit;
 namespace taxpayer_terminal.Tests
 {
     /// <summary>
-    /// Jobs 13, 15-23: invoice quota, amount in words, server date, buyers, extra rates, issuing an
+    /// Invoice quota, amount in words, server date, buyers, extra rates, issuing an
     /// online and an offline invoice, the issued invoice read back for the detail window and for
     /// printing. The services show a toast when they finish or fail; with the loadable WPF
     /// reference assemblies (../wpf-refs) a toast throws NullReferenceException, so a test that

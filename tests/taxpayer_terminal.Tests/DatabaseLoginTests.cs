@@ -4,7 +4,7 @@ using Xunit;
 
 namespace taxpayer_terminal.Tests
 {
-    /// <summary>Jobs 1-3: version check, login, forced password change.</summary>
+    /// <summary>Version check, login, forced password change.</summary>
     [Collection("Database")]
     public class DatabaseLoginTests
     {

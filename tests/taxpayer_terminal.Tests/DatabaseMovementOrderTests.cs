@@ -6,7 +6,7 @@ using Xunit;
 
 namespace taxpayer_terminal.Tests
 {
-    /// <summary>Jobs 31-35: movement orders within the monthly quota, their list, print reservation
+    /// <summary>Movement orders within the monthly quota, their list, print reservation
     /// and cancellation.</summary>
     [Collection("Database")]
     public class DatabaseMovementOrderTests

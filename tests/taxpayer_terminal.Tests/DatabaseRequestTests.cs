@@ -3,7 +3,7 @@ using Xunit;
 
 namespace taxpayer_terminal.Tests
 {
-    /// <summary>Jobs 11, 12, 29, 30: requests on an issued invoice, the admin's decision, history.</summary>
+    /// <summary>Requests on an issued invoice, the admin's decision, history.</summary>
     [Collection("Database")]
     public class DatabaseRequestTests
     {

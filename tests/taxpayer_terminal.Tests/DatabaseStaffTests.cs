@@ -4,7 +4,7 @@ using Xunit;
 
 namespace taxpayer_terminal.Tests
 {
-    /// <summary>Jobs 7, 26, 27: staff users with their sale point, and resetting a user's device.</summary>
+    /// <summary>Staff users with their sale point, and resetting a user's device.</summary>
     [Collection("Database")]
     public class DatabaseStaffTests
     {
