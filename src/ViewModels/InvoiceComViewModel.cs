@@ -29,7 +29,7 @@ namespace taxpayer_terminal.ViewModels
         /// Read once when the type is first used, so it keeps that moment for as long as the
         /// process runs and does not advance for later instances.
         /// </summary>
-        private static readonly DateTime dateTime = DateTime.Now;
+        private static readonly DateTime startTime = DateTime.Now;
 
 
         private LoginResponse _userData;
@@ -120,7 +120,7 @@ namespace taxpayer_terminal.ViewModels
         /// Taken from the static timestamp, so every instance gets the same date string, for
         /// example "2024-05-01", however long the application stays open.
         /// </summary>
-        private string _ob = dateTime.ToString("yyyy-MM-dd");
+        private string _startDateText = startTime.ToString("yyyy-MM-dd");
         /// <summary>
         /// This collection is replaced in the constructor. The change handler must be attached to
         /// that replacement, not to this one.
@@ -827,7 +827,7 @@ namespace taxpayer_terminal.ViewModels
         public InvoiceComViewModel(string s, string u, string tp, string ob, string ivn)
         {
             // Writes the static start date into the session's CreateDate, not the current time.
-            SessionService.CreateDate = _ob.ToString();
+            SessionService.CreateDate = _startDateText;
         }
 
 
@@ -850,7 +850,7 @@ namespace taxpayer_terminal.ViewModels
 
         public InvoiceComViewModel(string se, string in_tp, TelInvoice invD, int id, bool up)
         {
-            SessionService.CreateDate = _ob.ToString();
+            SessionService.CreateDate = _startDateText;
         }
 
 

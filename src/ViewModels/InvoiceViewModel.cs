@@ -23,7 +23,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
     /// This is read once, when the type is first used, by a database call made during static
     /// initialisation. If that call fails, the type cannot be initialised.
     /// </summary>
-    private static readonly DateTime dateTime = _service.GetOracleServerDate();
+    private static readonly DateTime serverDate = _service.GetOracleServerDate();
     private LoginResponse _userData;
     private ICollectionView? _usersView;
     private string? _currentSellerId, _currentUserId, _currentInvoiceType;
@@ -51,7 +51,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
     /// This is the server date as default ToString text, captured once per process. Every instance
     /// therefore hands the same value to SessionService.CreateDate.
     /// </summary>
-    private string _ob = dateTime.ToString();
+    private string _serverDateText = serverDate.ToString();
     private decimal _tax1PreTotal;
     private decimal _bptamount;
     private decimal _stampamount;
@@ -150,7 +150,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
     /// </summary>
     public InvoiceViewModel(string s, string u, string tp)
     {
-        SessionService.CreateDate = _ob;
+        SessionService.CreateDate = _serverDateText;
         crinvoVisible = Visibility.Collapsed;
 
         IsSechEntryEnabled = false;
@@ -165,7 +165,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
     /// </summary>
     public InvoiceViewModel(string s, string u, string tp, string ob, string ivn, bool dip)
     {
-        SessionService.CreateDate = _ob;
+        SessionService.CreateDate = _serverDateText;
         crinvoVisible = Visibility.Visible;
 
         IsSechEntryEnabled = false;
@@ -1071,7 +1071,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
     /// </summary>
     private async void ExecuteNewInvoice()
     {
-        // The dates here come from the local clock. The Oracle server date held in dateTime is
+        // The dates here come from the local clock. The Oracle server date held in serverDate is
         // used only for SessionService.CreateDate in the other constructors.
         CreateDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         ShowDate = DateTime.Now.ToString("yyyy-MM-dd");
@@ -1178,7 +1178,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
     /// </summary>
     public InvoiceViewModel(string se, string in_tp, TelInvoice invD, int id, bool up)
     {
-        SessionService.CreateDate = _ob;
+        SessionService.CreateDate = _serverDateText;
         crinvoVisible = Visibility.Collapsed;
 
         IsSechEntryEnabled = false;
@@ -1350,7 +1350,7 @@ public class InvoiceViewModel : INotifyPropertyChanged
 
         // The result of this call is never used. The item list used below comes from
         // LoadInvoiceItems_v3, which fills _db_service.invoItem.
-        var aa = await Task.Run(() => _db_service.GetInvoice(existingInvoice.InvoiceNo, SessionService.SellerId!));
+        await Task.Run(() => _db_service.GetInvoice(existingInvoice.InvoiceNo, SessionService.SellerId!));
         await Task.Run(() => { _db_service.LoadInvoiceItems_v3(existingInvoice.Id); });
         // This must run after the items are loaded, because it reads _db_service.invoItem to
         // decide which charge columns to show.
