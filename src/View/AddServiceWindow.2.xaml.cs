@@ -254,8 +254,7 @@ namespace taxpayer_terminal.View
                 _existingProduct.SPECIFICATION = TxtSpecification.Text;
                 _existingProduct.DESCRIPTION = TxtDescription.Text;
 
-                // Ensure ID and Seller ID are still set (they should be preserved from FillData)
-                _existingProduct.ID = _existingProduct.ID;
+                // Ensure the Seller ID is still set (the ID is preserved from FillData)
                 _existingProduct.SELLER_ID = _sellerId;
 
                 // 4. Save to Database
