@@ -75,8 +75,8 @@ namespace taxpayer_terminal.ViewModels
         public ICommand SaveCurrenciesCommand { get; }
 
         /// <summary>
-        /// Save rule: at least one assigned currency must be non-local. This needs the list to be
-        /// loaded, and it shows the error dialog itself.
+        /// Save rule: at least one assigned currency must be non-local. A list not loaded yet has
+        /// none, so the rule is shown; it shows the error dialog itself.
         /// </summary>
         private bool ValidateForeignCurrencySelection()
         {
