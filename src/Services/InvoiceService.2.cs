@@ -580,11 +580,11 @@ namespace taxpayer_terminal.Services
                                 cmd.Parameters.Add("DIS_TYPE", OracleDbType.Int32).Value = item.DIS_TYPE;
 
 
-                                cmd.Parameters.Add("BPT_AMOUNT", OracleDbType.Int32).Value = item.BPTAMOUNT;
-                                cmd.Parameters.Add("STAMP_AMOUNT", OracleDbType.Int32).Value = item.STAMPAMOUNT;
-                                cmd.Parameters.Add("FINAL_AMOUNT", OracleDbType.Int32).Value = item.FINALAMOUNT;
-                                cmd.Parameters.Add("FEES_AMOUNT", OracleDbType.Int32).Value = item.FEESAMOUNT;
-                                cmd.Parameters.Add("TAX1_AMOUNT", OracleDbType.Int32).Value = item.TAX1PREAMOUNT;
+                                cmd.Parameters.Add("BPT_AMOUNT", OracleDbType.Decimal).Value = item.BPTAMOUNT;
+                                cmd.Parameters.Add("STAMP_AMOUNT", OracleDbType.Decimal).Value = item.STAMPAMOUNT;
+                                cmd.Parameters.Add("FINAL_AMOUNT", OracleDbType.Decimal).Value = item.FINALAMOUNT;
+                                cmd.Parameters.Add("FEES_AMOUNT", OracleDbType.Decimal).Value = item.FEESAMOUNT;
+                                cmd.Parameters.Add("TAX1_AMOUNT", OracleDbType.Decimal).Value = item.TAX1PREAMOUNT;
 
                                 // result holds only the count from the last item's call, not a
                                 // total across items.

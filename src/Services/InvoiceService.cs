@@ -742,11 +742,11 @@ namespace taxpayer_terminal.Services
                                 cmd2.Parameters.Add("totaldis", OracleDbType.Decimal).Value = obj.Totaldis;
                                 cmd2.Parameters.Add("DIS_PERCENT", OracleDbType.Decimal).Value = obj.DIS_PERCENT;
                                 cmd2.Parameters.Add("DIS_TYPE", OracleDbType.Int32).Value = obj.DIS_TYPE;
-                                cmd2.Parameters.Add("BPT_AMOUNT", OracleDbType.Int32).Value = obj.BPTAMOUNT;
-                                cmd2.Parameters.Add("STAMP_AMOUNT", OracleDbType.Int32).Value = obj.STAMPAMOUNT;
-                                cmd2.Parameters.Add("FINAL_AMOUNT", OracleDbType.Int32).Value = obj.FINALAMOUNT;
-                                cmd2.Parameters.Add("FEES_AMOUNT", OracleDbType.Int32).Value = obj.FEESAMOUNT;
-                                cmd2.Parameters.Add("TAX1_AMOUNT", OracleDbType.Int32).Value = obj.TAX1PREAMOUNT;
+                                cmd2.Parameters.Add("BPT_AMOUNT", OracleDbType.Decimal).Value = obj.BPTAMOUNT;
+                                cmd2.Parameters.Add("STAMP_AMOUNT", OracleDbType.Decimal).Value = obj.STAMPAMOUNT;
+                                cmd2.Parameters.Add("FINAL_AMOUNT", OracleDbType.Decimal).Value = obj.FINALAMOUNT;
+                                cmd2.Parameters.Add("FEES_AMOUNT", OracleDbType.Decimal).Value = obj.FEESAMOUNT;
+                                cmd2.Parameters.Add("TAX1_AMOUNT", OracleDbType.Decimal).Value = obj.TAX1PREAMOUNT;
                                 // d keeps only the last line's result, which for a
                                 // stored-procedure call is -1.
                                 d = cmd2.ExecuteNonQuery();
