@@ -1305,9 +1305,9 @@ namespace taxpayer_terminal.Services
                 sql1 = iv_t == 2 ? sql : sql3;
 
                 using (var conn = new OracleConnection(ConnectionString))
-                using (var cmd = new OracleCommand(sql1, conn))
+                using (var cmd = new OracleCommand(sql1, conn) { BindByName = true })
                 {
-                    cmd.Parameters.Add("@Name", $"%{buyerName}%");
+                    cmd.Parameters.Add("Name", $"%{buyerName}%");
                     conn.Open();
 
                     using (var reader = cmd.ExecuteReader())
@@ -1338,9 +1338,9 @@ namespace taxpayer_terminal.Services
 
 
                     using (var conn = new OracleConnection(ConnectionString))
-                    using (var cmd = new OracleCommand(sql4, conn))
+                    using (var cmd = new OracleCommand(sql4, conn) { BindByName = true })
                     {
-                        cmd.Parameters.Add("@Name", $"%{buyerName}%");
+                        cmd.Parameters.Add("Name", $"%{buyerName}%");
                         conn.Open();
 
                         using (var reader = cmd.ExecuteReader())
@@ -1372,9 +1372,9 @@ namespace taxpayer_terminal.Services
                     if (!count_name)
                     {
                         using (var conn = new OracleConnection(ConnectionString))
-                        using (var cmd = new OracleCommand(sql5, conn))
+                        using (var cmd = new OracleCommand(sql5, conn) { BindByName = true })
                         {
-                            cmd.Parameters.Add("@Name", $"%{buyerName}%");
+                            cmd.Parameters.Add("Name", $"%{buyerName}%");
                             conn.Open();
 
                             using (var reader = cmd.ExecuteReader())
@@ -1450,11 +1450,11 @@ namespace taxpayer_terminal.Services
                 sql1 = iv_t == 2 ? sql : sql3;
 
                 using (var conn = new OracleConnection(ConnectionString))
-                using (var cmd = new OracleCommand(sql1, conn))
+                using (var cmd = new OracleCommand(sql1, conn) { BindByName = true })
                 {
                     // The name is wrapped as %name%, so it matches anywhere in the text. A % or _
                     // typed by the user acts as a wildcard.
-                    cmd.Parameters.Add("@Name", $"%{buyerName}%");
+                    cmd.Parameters.Add("Name", $"%{buyerName}%");
                     conn.Open();
 
                     using (var reader = cmd.ExecuteReader())
@@ -1485,9 +1485,9 @@ namespace taxpayer_terminal.Services
 
 
                     using (var conn = new OracleConnection(ConnectionString))
-                    using (var cmd = new OracleCommand(sql4, conn))
+                    using (var cmd = new OracleCommand(sql4, conn) { BindByName = true })
                     {
-                        cmd.Parameters.Add("@Name", $"%{buyerName}%");
+                        cmd.Parameters.Add("Name", $"%{buyerName}%");
                         conn.Open();
 
                         using (var reader = cmd.ExecuteReader())
@@ -1518,9 +1518,9 @@ namespace taxpayer_terminal.Services
                     if (!count_name)
                     {
                         using (var conn = new OracleConnection(ConnectionString))
-                        using (var cmd = new OracleCommand(sql5, conn))
+                        using (var cmd = new OracleCommand(sql5, conn) { BindByName = true })
                         {
-                            cmd.Parameters.Add("@Name", $"%{buyerName}%");
+                            cmd.Parameters.Add("Name", $"%{buyerName}%");
                             conn.Open();
 
                             using (var reader = cmd.ExecuteReader())

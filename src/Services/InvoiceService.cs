@@ -2608,12 +2608,12 @@ and   invoice_no = :iv";
 
                 sql = iv_t == 2 ? sql_0 : sql_1;
                 using (OracleConnection conn = new OracleConnection(ConnectionString))
-                using (OracleCommand cmd = new OracleCommand(sql, conn))
+                using (OracleCommand cmd = new OracleCommand(sql, conn) { BindByName = true })
                 {
                     // The text is wrapped in % on both sides, and any % or _ the user types also
                     // acts as a LIKE wildcard. For example, "tra" matches both "Trading" and
                     // "Central".
-                    cmd.Parameters.Add("@Name", "%" + buyerName + "%");
+                    cmd.Parameters.Add("Name", "%" + buyerName + "%");
                     conn.Open();
                     using (OracleDataReader reader = cmd.ExecuteReader())
                     {
@@ -2638,9 +2638,9 @@ and   invoice_no = :iv";
                 if (FoundBuyersList.Count == 0 && iv_t == 1)
                 {
                     using (OracleConnection conn = new OracleConnection(ConnectionString))
-                    using (OracleCommand cmd = new OracleCommand(sql_2, conn))
+                    using (OracleCommand cmd = new OracleCommand(sql_2, conn) { BindByName = true })
                     {
-                        cmd.Parameters.Add("@Name", "%" + buyerName + "%");
+                        cmd.Parameters.Add("Name", "%" + buyerName + "%");
                         conn.Open();
                         using (OracleDataReader reader = cmd.ExecuteReader())
                         {
@@ -2669,9 +2669,9 @@ and   invoice_no = :iv";
                     if (!hasrows)
                     {
                         using (OracleConnection conn = new OracleConnection(ConnectionString))
-                        using (OracleCommand cmd = new OracleCommand(sql_3, conn))
+                        using (OracleCommand cmd = new OracleCommand(sql_3, conn) { BindByName = true })
                         {
-                            cmd.Parameters.Add("@Name", "%" + buyerName + "%");
+                            cmd.Parameters.Add("Name", "%" + buyerName + "%");
                             conn.Open();
                             using (OracleDataReader reader = cmd.ExecuteReader())
                             {
