@@ -1302,7 +1302,7 @@ namespace taxpayer_terminal.Services
                     }
                     catch (Exception ex)
                     {
-                        SuccessToast.Show(ex.Message);
+                        ErrorToast.Show(ex.Message);
                     }
                 }
 
