@@ -1685,6 +1685,7 @@ namespace taxpayer_terminal.Services
                 {
                     con.Open();
                     cmd.ExecuteNonQuery();
+                    retVal = true;
 
                 }
                 

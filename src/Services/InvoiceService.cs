@@ -1370,6 +1370,7 @@ namespace taxpayer_terminal.Services
                     {
                         conn3.Open();
                         cmd3.ExecuteNonQuery();
+                        buy = true;
                     }
                     catch (Exception)
                     {
