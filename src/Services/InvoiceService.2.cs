@@ -1775,7 +1775,7 @@ namespace taxpayer_terminal.Services
             {
                 using (OracleConnection con = new OracleConnection(ConnectionString))
                 {
-                    OracleDataAdapter da = new OracleDataAdapter("SELECT * FROM TEL_INVOICE WHERE seller_id = :sid and invoice_no=:inv_no", con);
+                    OracleDataAdapter da = new OracleDataAdapter("SELECT * FROM TEL_INVOICE WHERE saler_id = :sid and invoice_no=:inv_no", con);
                     da.SelectCommand.Parameters.Add("sid", OracleDbType.Varchar2).Value = sid;
                     da.SelectCommand.Parameters.Add("inv_no", OracleDbType.Varchar2).Value = inv_no;
                     da.Fill(dt);

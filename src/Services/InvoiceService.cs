@@ -1436,7 +1436,7 @@ namespace taxpayer_terminal.Services
             {
                 using (OracleConnection conn = new OracleConnection(ConnectionString))
                 {
-                    string sql = "SELECT * FROM TEL_INVOICE WHERE seller_id = :sid and invoice_no=:inv_no";
+                    string sql = "SELECT * FROM TEL_INVOICE WHERE saler_id = :sid and invoice_no=:inv_no";
                     OracleDataAdapter dataAdapter = new OracleDataAdapter(sql, conn);
                     dataAdapter.SelectCommand.Parameters.Add("sid", OracleDbType.Varchar2).Value = sid;
                     dataAdapter.SelectCommand.Parameters.Add("inv_no", OracleDbType.Varchar2).Value = inv_no;
