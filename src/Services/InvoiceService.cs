@@ -1777,7 +1777,7 @@ and   invoice_no = :iv";
                                 Totaldis = reader.IsDBNull(16) ? 0 : reader.GetDecimal(16),
                                 DIS_TYPE= reader.IsDBNull(17) ? 0 : reader.GetInt32(17),
                                 DIS_PERCENT=reader.IsDBNull(18) ? decimal.Zero : reader.GetDecimal(18),
-                                DIS_TYPES= reader.GetInt32(17) == 1 ? "نسبة" : "قيمة"
+                                DIS_TYPES= (reader.IsDBNull(17) ? 0 : reader.GetInt32(17)) == 1 ? "نسبة" : "قيمة"
                             });
                         }
                     }
@@ -1841,7 +1841,7 @@ and   invoice_no = :iv";
                                 Totaldis = reader.IsDBNull(16) ? 0 : reader.GetDecimal(16),
                                 DIS_TYPE = reader.IsDBNull(17) ? 0 : reader.GetInt32(17),
                                 DIS_PERCENT = reader.IsDBNull(18) ? decimal.Zero : reader.GetDecimal(18),
-                                DIS_TYPES = reader.GetInt32(17) == 1 ? "نسبة" : "قيمة",
+                                DIS_TYPES = (reader.IsDBNull(17) ? 0 : reader.GetInt32(17)) == 1 ? "نسبة" : "قيمة",
                                 BPTAMOUNT = reader.IsDBNull(19) ? decimal.Zero : reader.GetDecimal(19),
                                 STAMPAMOUNT = reader.IsDBNull(20) ? decimal.Zero : reader.GetDecimal(20),
                                 FINALAMOUNT = reader.IsDBNull(21) ? decimal.Zero : reader.GetDecimal(21),
