@@ -2325,11 +2325,9 @@ and   invoice_no = :iv";
                 using (OracleCommand cmd = new OracleCommand(sql, conn))
                 {
                     cmd.Parameters.Add("sell_id", OracleDbType.Varchar2).Value = sell_id;
-                    cmd.Parameters.Add("pt", OracleDbType.Varchar2).Value = type;
 
                     cmd.Parameters.Add("invo", OracleDbType.Varchar2).Value = invo;
 
-                    cmd.Parameters.Add("inv_date", OracleDbType.Date).Value = inv_date;
                     cmd.BindByName = true;
 
                     conn.Open();
