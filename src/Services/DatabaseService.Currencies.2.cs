@@ -178,7 +178,7 @@ namespace taxpayer_terminal.Services
                     Note = reader["NOTE"]?.ToString(),
                     SellerAddress = reader["SELLER_ADDRESS"]?.ToString(),
                     ProductCode = reader["PRODUCT_CODE"]?.ToString(),
-                    CanPrintCopy = reader["PRODUCT_CODE"]?.ToString(),
+                    CanPrintCopy = reader["PRINT_COPY"]?.ToString(),
                     SellerPrintMax = Convert.ToInt32(reader["PRINT_MAX"]),
                     status = reader["STATUS"]?.ToString(),
                     CurrencyName = reader["CURRENCY_NAME_AR"]?.ToString(),
