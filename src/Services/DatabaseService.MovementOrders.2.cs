@@ -435,8 +435,14 @@ namespace taxpayer_terminal.Services
 
                             Items.Add(new Models.InvoiceItem
                             {
-
-                                Quantity = int.Parse(reader["QUENTITY"].ToString()),
+                                id = Convert.ToInt32(reader["ID"]),
+                                SERVICEID = Convert.ToInt32(reader["SERVICE_ID"]),
+                                CATID = Convert.ToInt32(reader["CAT_TYPE"]),
+                                ProdId = Convert.ToInt32(reader["PRODUCT_ID"]),
+                                AMOUNT = Convert.ToDecimal(reader["AMOUNT"]),
+                                TAX_AMOUNT = Convert.ToDecimal(reader["TAX_AMOUNT"]),
+                                Price = Convert.ToDecimal(reader["PRICE"]),
+                                Quantity = Convert.ToDecimal(reader["QUENTITY"]),
                             });
                         }
                     }

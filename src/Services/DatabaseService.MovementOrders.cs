@@ -233,7 +233,14 @@ namespace taxpayer_terminal.Services
             {
                 list.Add(new InvoiceDetail
                 {
-                    Quantity = int.Parse(r["QUENTITY"].ToString())
+                    id = Convert.ToInt32(r["ID"]),
+                    SERVICEID = Convert.ToInt32(r["SERVICE_ID"]),
+                    CATID = Convert.ToInt32(r["CAT_TYPE"]),
+                    ProdId = Convert.ToInt32(r["PRODUCT_ID"]),
+                    AMOUNT = Convert.ToDecimal(r["AMOUNT"]),
+                    TAX_AMOUNT = Convert.ToDecimal(r["TAX_AMOUNT"]),
+                    Price = Convert.ToDecimal(r["PRICE"]),
+                    Quantity = Convert.ToDecimal(r["QUENTITY"])
                 });
             }
             return list;

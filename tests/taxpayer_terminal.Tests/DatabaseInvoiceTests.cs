@@ -54,6 +54,8 @@ namespace taxpayer_terminal.Tests
             Assert.Equal((no, "بائع اختبار", "سكر", "كرتونة", 2m), (line.Invoice_No, line.SellerName, line.ProductName, line.UnitName, line.QuantityNo));
             Assert.Equal(("مصدر اختبار", "الجنيه السوداني", 2), (line.FullName, line.CurrencyName, line.SellerPrintMax));
             Assert.Equal(byNo.CreateDate, line.CreateDate);
+            var item = Assert.Single(_db.GetInvoiceDetails(id));
+            Assert.Equal((1, 1, 50m, 2m, 100m, 17m), (item.SERVICEID, item.ProdId, item.Price, item.Quantity, item.AMOUNT, item.TAX_AMOUNT));
         }
 
         [Fact]
