@@ -45,9 +45,9 @@ public static class InvoicePdfGenerator
                 // Default style applied to all text span
                 page.DefaultTextStyle(x => x.DirectionFromRightToLeft());
 
-                page.Header().Element(header =>
+                page.Header().Column(header =>
                 {
-                    header.Row(row =>
+                    header.Item().Row(row =>
                     {
                         
                         var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Logo.png");
@@ -71,13 +71,13 @@ public static class InvoicePdfGenerator
                     });
 
 
-                    header.Column(column =>
+                    header.Item().Column(column =>
                     {
                         column.Spacing(5);
                         column.Item().AlignCenter().Text("مصلحة الضرائب\n");
                     });
                     
-                    header.Row(row =>
+                    header.Item().Row(row =>
                     {
                         row.RelativeItem(1).Column(left =>
                         {
@@ -273,17 +273,17 @@ public static class InvoicePdfGenerator
                                             cd.RelativeColumn();
                                         });
 
-                                        // Table headers for Shop (السعر, الأصناف, الكمية)
+                                        // Table headers for Shop (الأصناف, السعر, الكمية)
                                         tableShop.Header(hs =>
                                         {
                                             // The header labels are rotated to fit the narrow
                                             // 193-point column. In QuestPDF, rotation turns the
                                             // content and changes the space it is given.
                                             hs.Cell().Padding(2).RotateLeft().AlignRight().AlignMiddle()
-                                                .Text("السعر").Bold().FontSize(9);
+                                                .Text("الأصناف").Bold().FontSize(9);
 
                                             hs.Cell().Padding(2).RotateLeft().AlignRight().AlignMiddle()
-                                                .Text("الأصناف").Bold().FontSize(9);
+                                                .Text("السعر").Bold().FontSize(9);
 
                                             hs.Cell().Padding(2).RotateLeft().AlignRight().AlignMiddle()
                                                 .Text("الكمية").Bold().FontSize(9);
@@ -422,9 +422,6 @@ public static class InvoicePdfGenerator
                                     columns.RelativeColumn(0.8f);    // flabs الفلابات
                                     columns.RelativeColumn(0.8f);    // الكمية
                                     columns.RelativeColumn(1.5f); // اسم المنتج أو الخدمة
-
-
-                                    columns.RelativeColumn();
 
                                 });
 
