@@ -22,8 +22,7 @@ namespace taxpayer_terminal.Services
             // Document.Create, on every call, so any entry point can be called first.
             QuestPDF.Settings.License = LicenseType.Community;
             // First() throws InvalidOperationException when the list is empty, so callers must
-            // pass at least one order. The first order also supplies the single QR code used on
-            // every page.
+            // pass at least one order.
             var first = orders.First();
 
             // Any failure while reading the packaged logo is swallowed below, leaving this null,
@@ -45,19 +44,17 @@ namespace taxpayer_terminal.Services
             }
             catch { }
 
-            // The verification link carries only the first order's id, so every page of a
-            // multi-order batch encodes the same link.
-            string qrUrl = $"https://e-invoicing.tax.gov.sd/ords/r/taxcert/b2b/verify_move?P416_ORDER_ID={first.OrderId}";
-            // This is null when encoding fails. Each page then leaves out the QR cell instead of
-            // failing the whole document.
-            byte[] qrImage = GenerateQrCodeImage(qrUrl);
-
             var document = QuestPDF.Fluent.Document.Create(container =>
             {
-                // Each order gets its own A4 page. The page content reads from the current order,
-                // except for the shared QR image.
+                // Each order gets its own A4 page. The page content reads from the current order.
                 foreach (var order in orders)
                 {
+                    // The verification link carries this page's order id.
+                    string qrUrl = $"https://e-invoicing.tax.gov.sd/ords/r/taxcert/b2b/verify_move?P416_ORDER_ID={order.OrderId}";
+                    // This is null when encoding fails. The page then leaves out the QR cell
+                    // instead of failing the whole document.
+                    byte[] qrImage = GenerateQrCodeImage(qrUrl);
+
                     container.Page(page =>
                     {
                         page.Size(PageSizes.A4);
@@ -260,10 +257,12 @@ namespace taxpayer_terminal.Services
                     // Header
                     page.Header().Column(c =>
                     {
-                        // Cells fill the table left to right and wrap into new rows. Each block
-                        // therefore adds as many labels as columns, then the same number of
-                        // values, so labels sit directly above their values.
-                        c.Item().Table(table =>
+                        // Cells fill a table left to right and wrap into new rows. Each block is
+                        // a table of its own with as many labels as columns, then the same
+                        // number of values, so labels sit directly above their values.
+                        c.Item().Column(header =>
+                        {
+                        header.Item().Table(table =>
                         {
                             table.ColumnsDefinition(columns =>
                             {
@@ -300,6 +299,9 @@ namespace taxpayer_terminal.Services
 
 
 
+                        });
+                        header.Item().Table(table =>
+                        {
                             table.ColumnsDefinition(columns =>
                             {
 
@@ -330,6 +332,9 @@ namespace taxpayer_terminal.Services
                             table.Cell().Element(InvoiceHeaderCell).AlignRight().Row(r => { r.RelativeItem().AlignLeft().Text($"{first.SalesTax_File}").FontSize(9); });
 
 
+                        });
+                        header.Item().Table(table =>
+                        {
                             table.ColumnsDefinition(columns =>
                             {
 
@@ -350,6 +355,9 @@ namespace taxpayer_terminal.Services
                             table.Cell().Element(TaxpayerValueCell).AlignRight().Row(r => { r.RelativeItem().Text($"{first.Taxpayer_Tin}").FontSize(9); });
                             table.Cell().Element(TaxpayerValueCell).AlignRight().Row(r => { r.RelativeItem().Text($"{first.Taxpayer_Name}").FontSize(9); });
 
+                        });
+                        header.Item().Table(table =>
+                        {
                             table.ColumnsDefinition(columns =>
                             {
 
@@ -385,6 +393,7 @@ namespace taxpayer_terminal.Services
                             // same whatever the machine culture.
                             table.Cell().Element(TaxpayerValueCell).Text(first.Taxpayer_Registr_Date.ToString("dd/MM/yyyy HH:mm:ss")).FontSize(9);
 
+                        });
                         });
 
 
@@ -533,11 +542,11 @@ namespace taxpayer_terminal.Services
             .Text(item.VatAmount.ToString());
         table.Cell().Element(RowCellStyle).AlignCenter()
             .Text(item.FeesAmount.ToString()); // ضريبة باب اول
-        // Both the before-tax and after-tax columns print item.Amount.
+        // The before-tax column prints item.Amount, the after-tax column adds the line's tax.
         table.Cell().Element(RowCellStyle).AlignCenter()
             .Text(item.Amount.ToString());
         table.Cell().Element(RowCellStyle).AlignCenter()
-            .Text(item.Amount.ToString());
+            .Text((item.Amount + item.TaxAmount).ToString());
         table.Cell().Element(RowCellStyle).AlignCenter()
             .Text(item.Discount.ToString());
         // InternalNum and CustomsNum go through CleanAddress, so blank values print as null text
@@ -666,10 +675,10 @@ namespace taxpayer_terminal.Services
 
                  // True when the quantity has no fractional part. That whole value prints without
                  // decimals: 12.00 gives "12", and 12.5 gives "12.50".
-                 bool isDecimal = first.Quantity == decimal.Truncate(first.Quantity);
-                 // The value shown as the total quantity is the first row's Quantity. It is not
-                 // summed across rows.
-                 string totalQuantityString = isDecimal ? $"{first.Quantity:N0}" : $"{first.Quantity:N2}";
+                 decimal totalQuantity = items.Sum(x => x.Quantity);
+                 bool isDecimal = totalQuantity == decimal.Truncate(totalQuantity);
+                 // The value shown as the total quantity is the sum of every row's Quantity.
+                 string totalQuantityString = isDecimal ? $"{totalQuantity:N0}" : $"{totalQuantity:N2}";
 
                  txt.Span($"\nالكمية الإجمالية بالوص:  ").Bold().FontSize(12);
                  txt.Span($"{totalQuantityString}").FontSize(14);
@@ -829,7 +838,9 @@ namespace taxpayer_terminal.Services
                     // Header
                     page.Header().Column(c =>
                     {
-                        c.Item().Table(table =>
+                        c.Item().Column(header =>
+                        {
+                        header.Item().Table(table =>
                         {
                             table.ColumnsDefinition(columns =>
                             {
@@ -860,6 +871,9 @@ namespace taxpayer_terminal.Services
 
 
 
+                        });
+                        header.Item().Table(table =>
+                        {
                             table.ColumnsDefinition(columns =>
                             {
 
@@ -890,6 +904,9 @@ namespace taxpayer_terminal.Services
                             table.Cell().Element(InvoiceHeaderCell).AlignRight().Row(r => { r.RelativeItem().AlignLeft().Text($"{first.SalesTax_File}").FontSize(9); });
 
 
+                        });
+                        header.Item().Table(table =>
+                        {
                             table.ColumnsDefinition(columns =>
                             {
 
@@ -908,6 +925,9 @@ namespace taxpayer_terminal.Services
                             table.Cell().Element(TaxpayerValueCell).AlignRight().Row(r => { r.RelativeItem().Text($"{first.Taxpayer_Tin}").FontSize(9); });
                             table.Cell().Element(TaxpayerValueCell).AlignRight().Row(r => { r.RelativeItem().Text($"{first.Taxpayer_Name}").FontSize(9); });
 
+                        });
+                        header.Item().Table(table =>
+                        {
                             table.ColumnsDefinition(columns =>
                             {
 
@@ -936,6 +956,7 @@ namespace taxpayer_terminal.Services
                             table.Cell().Element(TaxpayerValueCell).AlignRight().Text(first.Tax_Syst_Sht.ToString()).FontSize(9);
                             table.Cell().Element(TaxpayerValueCell).Text(first.Taxpayer_Registr_Date.ToString("dd/MM/yyyy HH:mm:ss")).FontSize(9);
 
+                        });
                         });
 
 
@@ -1031,7 +1052,7 @@ namespace taxpayer_terminal.Services
                                 table.Cell().Element(RowCellStyle).Text(item.VatAmount.ToString());
                                 table.Cell().Element(RowCellStyle).Text(item.FeesAmount.ToString());
                                 table.Cell().Element(RowCellStyle).Text(item.Amount.ToString());
-                                table.Cell().Element(RowCellStyle).Text(item.Amount.ToString());
+                                table.Cell().Element(RowCellStyle).Text((item.Amount + item.TaxAmount).ToString());
                                 table.Cell().Element(RowCellStyle).Text(item.Discount.ToString());
                                 table.Cell().Element(RowCellStyle).Text(CleanAddress(item.InternalNum.ToString()));
                                 table.Cell().Element(RowCellStyle).Text(CleanAddress(item.CustomsNum.ToString()));
@@ -1144,9 +1165,10 @@ namespace taxpayer_terminal.Services
                                              txt.Span($"{items.Count}").FontSize(14);
 
                                              // Whole quantities print without decimals, others
-                                             // with two. This is the first row's quantity only.
-                                             bool isDecimal = first.Quantity == decimal.Truncate(first.Quantity);
-                                             string totalQuantityString = isDecimal ? $"{first.Quantity:N0}" : $"{first.Quantity:N2}";
+                                             // with two. This is the sum of every row's quantity.
+                                             decimal totalQuantity = items.Sum(x => x.Quantity);
+                                             bool isDecimal = totalQuantity == decimal.Truncate(totalQuantity);
+                                             string totalQuantityString = isDecimal ? $"{totalQuantity:N0}" : $"{totalQuantity:N2}";
 
                                              txt.Span($"\nالكمية الإجمالية بالوص:  ").Bold().FontSize(12);
                                              txt.Span($"{totalQuantityString}").FontSize(14);
