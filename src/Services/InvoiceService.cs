@@ -2143,7 +2143,7 @@ and   invoice_no = :iv";
         public int Detele_invoice_item(string iv, string selle)
         {
             int result = 0;
-            GetInvoiceid(iv, selle);
+            int invId = GetInvoiceid(iv, selle);
             string deleteQueryitem = "DELETE FROM tel_invoice_detail WHERE invoice_id = :iv_id";
 
             using (OracleConnection conn = new OracleConnection(ConnectionString))
@@ -2158,7 +2158,7 @@ and   invoice_no = :iv";
                         {
                             cmdDetails.Transaction = transaction;
                             cmdDetails.BindByName = true;
-                            cmdDetails.Parameters.Add("iv_id", OracleDbType.Varchar2).Value = iv;
+                            cmdDetails.Parameters.Add("iv_id", OracleDbType.Varchar2).Value = invId;
                             result = cmdDetails.ExecuteNonQuery();
 
                             if (result > 0)

@@ -59,6 +59,18 @@ namespace taxpayer_terminal.Tests
         }
 
         [Fact]
+        public void Invoice_lines_are_deleted_by_invoice_number_and_seller()
+        {
+            var s = Db.NewSeller();
+            int id = Db.AddInvoice(s.Seller, s.Issuer, 100, 17);
+            string no = Db.Text("SELECT invoice_no FROM tel_invoice WHERE id = :p0", id);
+
+            Assert.Equal(0, _svc.Detele_invoice_item(no, Db.Seller.ToString()));
+            Assert.Equal(1, _svc.Detele_invoice_item(no, s.Seller.ToString()));
+            Assert.Empty(_db.GetInvoiceDetails(id));
+        }
+
+        [Fact]
         public void Printing_counts_copies_and_uses_up_an_approved_reprint()
         {
             var s = Db.NewSeller();
