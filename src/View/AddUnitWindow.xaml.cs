@@ -88,7 +88,7 @@ public partial class AddUnitWindow : Window, IComponentConnector
     
     
     /// <summary>
-    /// The duplicate check uses the trimmed English name, while the insert stores both texts
+    /// The duplicate check uses the trimmed Arabic name, while the insert stores both texts
     /// untrimmed.
     /// </summary>
     private async void BtnSave_Click(object sender, RoutedEventArgs e)
