@@ -46,8 +46,8 @@ namespace taxpayer_terminal.View.UserControls
         private const int PageSize = 10;
 
         /// <summary>
-        /// Buyer being edited; Button_Click_update sets it to the row's own object, so the update
-        /// writes straight onto that instance.
+        /// Buyer being edited; Button_Click_update sets it to the row's own object, and
+        /// add_buyer_Click replaces it with a new one that carries the form's values.
         /// </summary>
         private TelBuyer add_buyers=new TelBuyer();
 
@@ -244,6 +244,9 @@ namespace taxpayer_terminal.View.UserControls
 
             if (is_up)
             {
+                // The edits go into a new object, so the row keeps its saved values when the update
+                // is declined or fails.
+                add_buyers = new TelBuyer();
                 add_buyers.NAT_ID = txtNewNAT_ID.Text;
                 add_buyers.BUYER_NAME = txtNewNameAr.Text;
                 add_buyers.BUYER_NAME_EN = txtNewNameEn.Text;
@@ -271,9 +274,9 @@ namespace taxpayer_terminal.View.UserControls
             }
             else
             {
-                // The duplicate check looks only at the rows on the current page, not the whole
-                // register.
-                if (DisplayedBuyers.Any(b => b.NAT_ID == newNatId))
+                // The duplicate check looks at the whole register loaded from the database, not
+                // only the rows on the current page.
+                if (_allBuyersMasterLists.Any(b => b.NAT_ID == newNatId))
                 {
                     ErrorToast.Show("عفوا هذا العميل موجود مسبقا");
                     return;
@@ -341,8 +344,6 @@ namespace taxpayer_terminal.View.UserControls
             {
                 return;
             }
-            // Shares the row's object, so field edits become visible before the update is
-            // confirmed.
             add_buyers = selecteBuyer;
             if (add_buyers != null)
             {
