@@ -322,8 +322,8 @@ namespace taxpayer_terminal.View.UserControls
                 var monthlyIssued = await _db.InvoiceIssuedMonthly(Services.SessionService.SellerId, selectedInvoiceType);
                 // Saving goes ahead only while the issued count is strictly below the quota. With
                 // a quota of 50, the 50th invoice is allowed (49 < 50) and the 51st is not. When
-                // the quota is reached, nothing is shown and the method just falls through to
-                // finally.
+                // the quota is reached, the login's quota message is shown and the button is
+                // enabled again.
                 if (monthlyIssued < quotaStatus)
                 {
 
@@ -501,7 +501,11 @@ namespace taxpayer_terminal.View.UserControls
                     TAX1PRETOTAL.Text = inv.TAX1PRETOTAL.ToString("N2");
                     STAMPTOTAL.Text = inv.STAMPTOTAL.ToString("N2");
                 }
-
+                else
+                {
+                    ErrorToast.Show("عفواً تم استهلاك الحزمة الشهرية المخصصة ! \n يمكنك مراجعة إدارة الفاتورة الضريبية ");
+                    CreateInv.IsEnabled = true;
+                }
 
             }
             catch (Exception ex)
@@ -2207,9 +2211,9 @@ namespace taxpayer_terminal.View.UserControls
             // national ID text.
             string searchKey = BuyerNatId.Text == null ? Buyertin.Text.Trim() : BuyerNatId.Text.Trim();
             BtnClear.Visibility = Visibility.Hidden;
-            // The direct lookups below run only inside this branch, and it is entered only for an
-            // empty key, whose length is 0.
-            if (string.IsNullOrEmpty(searchKey))
+            // The direct lookups below run only for a non-empty key; an empty key shows the
+            // message instead.
+            if (!string.IsNullOrEmpty(searchKey))
             {
                 if (searchKey.Length == 12)
                 {
