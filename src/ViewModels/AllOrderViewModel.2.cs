@@ -150,22 +150,22 @@ namespace taxpayer_terminal.ViewModels
         private async void ExecuteExportExcel(object parameter)
         {
             List<string> errors = new List<string>();
-            // Unlike the constructor, this conversion throws if the seller id is not numeric, and
-            // it sits outside the try.
-            int sellerId = Convert.ToInt32(UserSession.SellerId);
-            var _db = new DatabaseService();
-            var dataToExport = await Task.Run(() => _db.GetAllMovementOrders(sellerId));
-
-            // An empty result shows an error and stops before any workbook is built.
-            if (dataToExport.Count == 0)
-            {
-                errors.Add("لا توجد بيانات لتصديرها");
-                ValidationErrorDialog.Show(errors);
-                return;
-            }
-
             try
             {
+                // Unlike the constructor, this conversion throws if the seller id is not numeric;
+                // that and a database failure are reported by the export error handler.
+                int sellerId = Convert.ToInt32(UserSession.SellerId);
+                var _db = new DatabaseService();
+                var dataToExport = await Task.Run(() => _db.GetAllMovementOrders(sellerId));
+
+                // An empty result shows an error and stops before any workbook is built.
+                if (dataToExport.Count == 0)
+                {
+                    errors.Add("لا توجد بيانات لتصديرها");
+                    ValidationErrorDialog.Show(errors);
+                    return;
+                }
+
                 using (var workbook = new XLWorkbook())
                 {
                     var worksheet = workbook.Worksheets.Add("Move Order");

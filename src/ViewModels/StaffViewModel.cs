@@ -114,14 +114,14 @@ namespace taxpayer_terminal.ViewModels
 
             DatabaseService _db = new DatabaseService();
 
-            // The query runs before the try block, so a database failure here is not caught by the
-            // export error handler.
-            var data = await Task.Run(() => _db.GetAllUsers(sellerId));
-            if (data.Count == 0)
-            { errors.Add("لا توجد بيانات لتصديرها"); ValidationErrorDialog.Show(errors); return; }
-
             try
             {
+                // The query runs inside the try, so a database failure is reported by the export
+                // error handler.
+                var data = await Task.Run(() => _db.GetAllUsers(sellerId));
+                if (data.Count == 0)
+                { errors.Add("لا توجد بيانات لتصديرها"); ValidationErrorDialog.Show(errors); return; }
+
                 using var wb = new XLWorkbook();
                 var ws = wb.Worksheets.Add("Services");
 
