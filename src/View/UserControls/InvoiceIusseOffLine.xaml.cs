@@ -1517,9 +1517,8 @@ namespace taxpayer_terminal.View.UserControls
 
         #region Date and Invoice Validation
         /// <summary>
-        /// A future date is reset to the server date, and a toast is shown. The duplicate lookup is
-        /// then still run with the date as originally picked, because selectedDate was read before
-        /// the reset.
+        /// A future date is reset to the server date, and a toast is shown. dateValue, and the
+        /// duplicate lookup when an invoice number is typed, then take the date the picker shows.
         /// </summary>
         private async void DatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -1533,10 +1532,8 @@ namespace taxpayer_terminal.View.UserControls
                     invo_date.SelectedDate = invoice_date;
                     ErrorToast.Show("فضلا التاريخ يجب ان لا يتعدى تاريخ اليوم");
                 }
-                DateTime selectedDateOnly = selectedDate.Value.Date;
-                // dateValue is the date every duplicate check uses. It is only updated here, when
-                // an invoice number is already typed, so picking a date before typing the number
-                // leaves the earlier dateValue in place.
+                DateTime selectedDateOnly = invo_date.SelectedDate.Value.Date;
+                // dateValue is the date every duplicate check uses.
                 dateValue = selectedDateOnly;
                 var invrow = await Task.Run(() =>
             {
@@ -1562,7 +1559,8 @@ namespace taxpayer_terminal.View.UserControls
                     invo_date.SelectedDate = invoice_date;
                     ErrorToast.Show("فضلا التاريخ يجب ان لا يتعدى تاريخ اليوم");
                 }
-                DateTime selectedDateOnly = selectedDate.Value.Date;
+                DateTime selectedDateOnly = invo_date.SelectedDate.Value.Date;
+                dateValue = selectedDateOnly;
 
                 // invo_exist is set to false just above, so this branch never runs.
                 if (invo_exist)
@@ -1607,15 +1605,14 @@ namespace taxpayer_terminal.View.UserControls
 
         }
         /// <summary>
-        /// BuyerNatId is a named control and is set once the XAML has loaded, so the national id
-        /// box is what gets used here. Each valid 10-digit phone is written to the database
-        /// immediately.
+        /// An empty national id falls back to the TIN, as in Button_Click, so a B2B buyer is found
+        /// by its TIN. Each valid 10-digit phone is written to the database immediately.
         /// </summary>
         private void Phone_TextChanged(object sender, TextChangedEventArgs e)
         {
             string phone = Phone.Text;
             // Phone is also focused on every invalid keystroke.
-            string tin = BuyerNatId == null ? Buyertin.Text : BuyerNatId.Text;
+            string tin = string.IsNullOrWhiteSpace(BuyerNatId?.Text) ? Buyertin.Text : BuyerNatId.Text;
             if (Phone.Text.Length != 10 || !Phone.Text.All(char.IsDigit))
             {
                 PhoneEr.Visibility = Visibility.Visible;
