@@ -95,12 +95,10 @@ namespace taxpayer_terminal.View.UserControls
             invoice_date = _db.GetOracleServerDate();
             timestamp = new DateTimeOffset(invoice_date);
             var invoice_Print = new Services.DatabaseService();
-            // First() throws when the print query returns no rows, and that exception escapes the
-            // constructor.
             List<InvoicePrintDto> data = invoice_Print.GetInvoiceForPrint(selected_invoice.Id, UserSession.UserId);
             // Reprint stays disabled until the normal prints are used up: never printed, already
-            // copied, or below the seller maximum.
-            if (Equals(selected_invoice.PRINT_COUNT, 0) || selected_invoice.PRINT_COPY == "Y" || (data.First().PrintCount < data.First().SellerPrintMax))
+            // copied, no print rows, or below the seller maximum.
+            if (Equals(selected_invoice.PRINT_COUNT, 0) || selected_invoice.PRINT_COPY == "Y" || data.Count == 0 || (data.First().PrintCount < data.First().SellerPrintMax))
                 RePrintInv.IsEnabled = false;
             else if ((data.First().PrintCount > 0 && data.First().PrintCopyPremission == "N") &&
                 data.First().PrintCount == data.First().SellerPrintMax ||
@@ -1148,12 +1146,14 @@ namespace taxpayer_terminal.View.UserControls
 
         /// <summary>
         /// Sums the session lines into the total boxes. It returns without touching the boxes when
-        /// the grid shows no rows, so old totals stay on screen after the last line is removed. The
-        /// extra-tax boxes are only ever made visible here, never hidden again.
+        /// neither the grid nor the session list has rows, so old totals stay on screen after the
+        /// last line is removed from a grid bound to the session list. A line added while the grid
+        /// shows an empty page copy is still summed. The extra-tax boxes are only ever made visible
+        /// here, never hidden again.
         /// </summary>
         private void CalculateInvoiceTotals()
         {
-            if (ServItems.Items == null || ServItems.Items.Count == 0)
+            if ((ServItems.Items == null || ServItems.Items.Count == 0) && Services.SessionService.ServItem.Count == 0)
                 return;
 
             try
@@ -1428,9 +1428,10 @@ namespace taxpayer_terminal.View.UserControls
         /// </summary>
         private async void Discount_LostFocus(object sender, RoutedEventArgs e)
         {
-            // An empty box means zero discount. Non-numeric text throws, and since this handler is
-            // async void, the exception is not caught here.
-            decimal newvalue = string.IsNullOrWhiteSpace(Discount.Text) ? 0 : decimal.Parse(Discount.Text);
+            // An empty box means zero discount. Non-numeric text leaves the amounts as they are.
+            decimal newvalue = 0;
+            if (!string.IsNullOrWhiteSpace(Discount.Text) && !decimal.TryParse(Discount.Text, out newvalue))
+                return;
             if (!decimal.TryParse(Payamount.Text, out decimal typedCapital))
                 return;
 
