@@ -213,12 +213,12 @@ namespace taxpayer_terminal.Services
                              });
                         });
 
-                        // ShowEntire keeps the items row from being split across pages, and
-                        // ExtendVertical with AlignBottom pushes it to the bottom of the remaining
-                        // content space.
+                        // PreventPageBreak moves the items row to the next page rather than split
+                        // it there (a row taller than a page flows on), and ExtendVertical with
+                        // AlignBottom pushes it to the bottom of the remaining content space.
                         col.Item()
                            .ExtendVertical()
-                           .ShowEntire()
+                           .PreventPageBreak()
                            .AlignBottom()
                            .PaddingTop(15)
                            .Row(row => ComposeItemsRow(row, items, first));

@@ -196,13 +196,13 @@ namespace taxpayer_terminal.Services
                         });
 
                         // ================= Products Table =================
-                        col.Item().ExtendVertical().ShowEntire()
+                        col.Item().ExtendVertical().PreventPageBreak()
                             .AlignBottom().PaddingTop(15)
                             .Row(tableRow =>
                             {
-                                // The table block uses ShowEntire, so it moves to the next page
-                                // instead of splitting across pages. A table taller than a whole
-                                // page cannot be placed and makes layout fail.
+                                // The table block uses PreventPageBreak, so it moves to the next
+                                // page instead of splitting there. A table taller than a whole
+                                // page still flows on over the following pages.
                                 tableRow.RelativeItem().Column(col =>
                                 {
                                     col.Spacing(15);
@@ -448,7 +448,7 @@ namespace taxpayer_terminal.Services
                                 }
                             }
 
-                            col.Item().ShowEntire().Table(table =>
+                            col.Item().PreventPageBreak().Table(table =>
                             {
                                 table.ColumnsDefinition(c =>
                                 {
