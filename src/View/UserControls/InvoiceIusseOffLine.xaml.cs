@@ -1422,7 +1422,10 @@ namespace taxpayer_terminal.View.UserControls
 
         private async void Discount_LostFocus(object sender, RoutedEventArgs e)
         {
-            decimal dis = string.IsNullOrWhiteSpace(Discount.Text) ? 0 : decimal.Parse(Discount.Text);
+            // An empty box means zero discount. Non-numeric text leaves the amounts as they are.
+            decimal dis = 0;
+            if (!string.IsNullOrWhiteSpace(Discount.Text) && !decimal.TryParse(Discount.Text, out dis))
+                return;
             decimal total = decimal.Parse(Payamount.Text);
             Payamount_dis.Text = total.ToString("N2");
             Payamount_dis.Text = (total - dis).ToString("N2");
