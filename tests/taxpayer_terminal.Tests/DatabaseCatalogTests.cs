@@ -38,7 +38,7 @@ namespace taxpayer_terminal.Tests
             Assert.Equal(new[] { "120.00", "0.25" }, _db.GetProductPriceInputs(s.Seller, firstId).Select(i => i.PriceText));
 
             // Once on an invoice the product is not edited in place: the old row is retired and a new one made.
-            Db.Scalar("INSERT INTO tel_invoice_detail (invoice_id, product_id, quentity) VALUES (0, :p0, 1)", firstId);
+            Db.Scalar("INSERT INTO tel_invoice_detail (invoice_id, product_id, quentity) VALUES (:p0, :p1, 1)", Db.AddInvoice(s.Seller, s.Issuer, 100, 17), firstId);
             product.PRODUCT_NAME = name + " فاخر";
             Assert.True(_db.UpdateProductWithPrices(product, Prices(150, null)));
             Assert.NotEqual(firstId, product.ID);
