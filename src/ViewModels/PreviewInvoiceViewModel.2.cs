@@ -66,12 +66,12 @@ namespace taxpayer_terminal.ViewModels
             {
                 var dbservice = new DatabaseService();
                 var history = dbservice.GetRequestHistory(adminRequestId);
-                var historyWindow = new View.RequestHistoryWindow(history)
-                {
-                    Owner = Application.Current.MainWindow
-                };
-                // ShowDialog blocks until the history window closes, and the main window owns it
-                // so it stays in front of it.
+                var historyWindow = new View.RequestHistoryWindow(history);
+                // With no main window left (Login has closed), the new window becomes the main
+                // window itself and can't be its own owner; otherwise the main window owns it so
+                // it stays in front. ShowDialog blocks until the history window closes.
+                if (Application.Current.MainWindow != historyWindow)
+                    historyWindow.Owner = Application.Current.MainWindow;
                 historyWindow.ShowDialog();
             }
         });
